@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Orient.Client;
 using Newtonsoft.Json;
-using OfficeOpenXml.Comment;
 using OfficeOpenXml;
 using System.IO;
 using OfficeOpenXml.Style.XmlAccess;

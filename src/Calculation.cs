@@ -1,4 +1,3 @@
-using Autodesk.DesignScript.Geometry;
 using Autodesk.DesignScript.Runtime;
 using Orient.Client;
 using System;

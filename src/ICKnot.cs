@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Orient.Client;
-using DynamoServices;
 using Autodesk.DesignScript.Runtime;
 using Newtonsoft.Json;
 

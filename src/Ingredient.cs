@@ -4,7 +4,6 @@ using Orient.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.DesignScript.Geometry;
 
 namespace BIMBook
 {
