@@ -52,7 +52,7 @@ namespace BIMBook
             // null.
             if (docParams.Count > 0)
             {
-                _parameter = RevitParameter.ByParameterDoc(_owner.Owner, docParams[0]);
+                _parameter = RevitParameter.ByParameterDoc(_owner, docParams[0]);
             }
             sqlQuery = new OTraverse(Definition.ORID).Out("NextUnitedBy").ToString();
             List<ODocument> docAggrDef = _owner.Database.Query(sqlQuery);

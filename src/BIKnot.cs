@@ -105,7 +105,7 @@ namespace BIMBook
 
         /// <summary>
         /// A full load follows every outgoing edge class. A LightWeight load follows only
-        /// MatchingOn, NeedsFor, NeedsWhen and Requestee.
+        /// MatchingOn, NeedsFor, NeedsWhen, Requestee and NeedsWhat.
         /// </summary>
         internal BIKnot(Book Book, ODocument BIKnotDoc, bool LightWeight)
         {
@@ -121,7 +121,7 @@ namespace BIMBook
             if (LightWeight)
             {
                 sqlQuery = new OTraverse(_vertex.ORID)
-                    .Out("MatchingOn", "NeedsFor", "NeedsWhen", "Requestee")
+                    .Out("MatchingOn", "NeedsFor", "NeedsWhen", "Requestee", "NeedsWhat")
                     .ToString();
             }
 

@@ -205,11 +205,8 @@ namespace BIMBook
                         foreach (JSONCalculationParameterDef param in def.CalculationParameters)
                         {
                             List<ODocument> paramQuery = Book.Database.Select().From("Parameters").Where("Name").Equals(param.AssociatedParam).ToList();
-                            // A missing parameter adds two messages, because the Count == 1 test
-                            // below falls to its else branch as well.
                             if (paramQuery.Count == 0) errMsgs.Add(param.AssociatedParam + " is missing in database");
-
-                            if (paramQuery.Count == 1)
+                            else if (paramQuery.Count == 1)
                             {
                                 try
                                 {
@@ -271,7 +268,7 @@ namespace BIMBook
                         {
                             List<ODocument> paramQuery = Book.Database.Select().From("Parameters").Where("Name").Equals(param.AssociatedParam).ToList();
                             if (paramQuery.Count == 0) errMsgs.Add(param.AssociatedParam + " is missing in database");
-                            if (paramQuery.Count == 1)
+                            else if (paramQuery.Count == 1)
                             {
                                 try
                                 {
@@ -284,18 +281,14 @@ namespace BIMBook
                                     errMsgs.Add(e.Message);
                                 }
                             }
-                            // This message is added for every newly linked parameter, even after a
-                            // successful edge creation.
-                            errMsgs.Add(String.Format("Parameter {0} not unique by name", param.AssociatedParam));
+                            else errMsgs.Add(String.Format("Parameter {0} not unique by name", param.AssociatedParam));
                         }
                     }
 
-                    // Messages gathered on the update path are not returned; Error is always null
-                    // here.
                     Dictionary<string, Object> output = new Dictionary<string, object>
                     {
                         {"Calculation", thisCalc },
-                        {"Error", null }
+                        {"Error", errMsgs }
                     };
 
                     return output;

@@ -224,7 +224,7 @@ namespace BIMBook
 
                     if (result.Count == 0)
                     {
-                        errors.Add(string.Format("Missing BIKnot in database. {0} should be available!, recreated", def.ORID));
+                        errors.Add(string.Format("Missing ICKnot in database. {0} should be available!, recreated", def.ORID));
                         missing = true;
                     }
                     else
@@ -330,7 +330,7 @@ namespace BIMBook
                             try
                             {
                                 Book.Database.Create
-                                    .Edge("NeedsWhen")
+                                    .Edge("CaculatedWhen")
                                     .From(ic._vertex.ORID)
                                     .To(result[0].ORID)
                                     .Run();
@@ -360,7 +360,7 @@ namespace BIMBook
                             try
                             {
                                 Book.Database.Create
-                                    .Edge("Requestee")
+                                    .Edge("CalculationRequestee")
                                     .From(ic._vertex.ORID)
                                     .To(result[0].ORID)
                                     .Run();
@@ -390,7 +390,7 @@ namespace BIMBook
                             try
                             {
                                 Book.Database.Create
-                                    .Edge("NeedsFor")
+                                    .Edge("CalculationNeedsFor")
                                     .From(ic._vertex.ORID)
                                     .To(result[0].ORID)
                                     .Run();

@@ -354,9 +354,8 @@ namespace BIMBook
         }
         internal void CreateAggregateDefinitionEdge(Book Book, JSONIngredientDef Definition)
         {
-            // This edge is also governed by AggregateFunction, not AggregateDefinition, so "-"
-            // there removes both edges.
-            if (Definition.AggregateFunction != "-")
+            // "-" clears the edge, as for the aggregate function.
+            if (Definition.AggregateDefinition != "-")
             {
                 List<ODocument> objList = Book.Database.Select().From("AggregateDefinitions").Where("Name").Equals(Definition.AggregateDefinition).ToList();
 

@@ -348,7 +348,7 @@ namespace BIMBook
 
                         // When the recipe moves under a template, the existing incoming Child
                         // edges are removed so that it becomes a root of that template.
-                        if (definition.RecipeLink == "_" && definition.Template != "-")
+                        if (definition.RecipeLink == "-" && definition.Template != "-")
                         {
                             // delete old parent links
                             result = db.Select()

@@ -314,11 +314,11 @@ namespace BIMBook
             string sqlQuery = new OTraverse(Book.ORID).Out("DefaultRecipeParameter").WhereClass("Parameters").ToString();
             List<ODocument> docList = Book.Database.Query(sqlQuery);
             Dictionary<string, RevitParameter> returnValue = new Dictionary<string, RevitParameter>();
-            // Index 0 is the Book vertex itself, so [1] is the first DefaultRecipeParameter
+            // The class filter leaves out the Book vertex, so [0] is the first DefaultRecipeParameter
             // target. A null result from ByParameterDoc throws on the next line.
-            if (docList.Count > 1)
+            if (docList.Count > 0)
             {
-                RevitParameter param = ByParameterDoc(Book, docList[1]);
+                RevitParameter param = ByParameterDoc(Book, docList[0]);
                 returnValue.Add(param.NameInRevit, param);
             }
 
@@ -430,7 +430,7 @@ namespace BIMBook
         {
             Dictionary<string, RevitParameter> returnValue = new Dictionary<string, RevitParameter>();
 
-            string sqlQuery = new OTraverse(Book.ORID).Out("DefinedBy", "CalculatedBy", "UsesParameter").WhereClass("Parameters").ToString();
+            string sqlQuery = new OTraverse(Book.ORID).Out("Needs", "NeedsWhat", "UnitedBy", "NextUnitedBy", "OnParameter").WhereClass("Parameters").ToString();
             List<ODocument> docList = Book.Database.Query(sqlQuery);
             foreach (ODocument Doc in docList)
             {
