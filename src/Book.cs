@@ -296,7 +296,7 @@ namespace BIMBook
                 _objects.AddRange(toAdd.Objects);
             }
             
-            if (function.GroupFormula != "")
+            if (function != null && function.GroupFormula != "")
             {
                 switch (function.GroupFormula)
                 {
@@ -341,7 +341,8 @@ namespace BIMBook
             }
             else
             {
-                // With no formula, the first non-null value and the first non-zero count are kept.
+                // With no function or no formula, the first non-null value and the first non-zero
+                // count are kept.
                 if (_value == null) _value = toAdd.Value;
                 if(_count==0)_count = toAdd.Count;
                 _units = toAdd.Units;
@@ -527,7 +528,7 @@ namespace BIMBook
 
             if (_owner != null)
             {
-                string AggFunction = "Unknown";
+                string AggFunction = "empty";
                 _aggFunction = baseIngredient.AggregateFunction;
                 if (_aggFunction != null) AggFunction = _aggFunction.ToJson();
 
@@ -553,6 +554,7 @@ namespace BIMBook
         /// </summary>
         internal ProcessedIngredient(Book Book, ODocument Vertex, bool LightWeightCreation, bool Recreate)
         {
+            _owner = Book;
             _vertex = Vertex;
             // The stored function is rebuilt from its JSON text unless the field is missing or
             // holds "empty".
@@ -826,10 +828,6 @@ namespace BIMBook
                 {
                     oDoc =  qResult[i];
                     ProcessedObject po = new ProcessedObject(this, oDoc);
-                    // The associated processed ingredient supplies the recipe code used as a group
-                    // key, so a knot with contained objects relies on the AssociatedIngredient
-                    // edge being found.
-                    AddObject(po, _processedIngredient.RecipeCode);
                     
                     // Fetch Parameters to processed objects
                     traverse = new OTraverse().Out("HasProcessedParameter").From(po.ORID).WhereClass("ProcessedParameters").ToString();
@@ -847,6 +845,11 @@ namespace BIMBook
                             po.AddParameter(pm, ParamDicOption.byName);
                         }
                     }
+                    // The parameters are loaded first, since grouping by a parameter value reads
+                    // them. The associated processed ingredient supplies the recipe code used as a
+                    // group key, so a knot with contained objects relies on the AssociatedIngredient
+                    // edge being found.
+                    AddObject(po, _processedIngredient.RecipeCode);
 
                    
                 }
@@ -948,7 +951,7 @@ namespace BIMBook
                 }
                 else if (_knot.Ingredient.AggregateDefinition.AggregateAuto)
                 {
-                    string n = _knot.Ingredient.AggregateDefinition.Parameter.NameInRevit;
+                    string n = _knot.Ingredient.AggregateDefinition.Parameter.NameInDb;
                     // The group key is the object's value for that parameter, so objects without
                     // the parameter depend on what ParameterValue returns for a missing name.
                     aggregateValue = Object.ParameterValue(n).Value;

@@ -68,6 +68,7 @@ namespace BIMBook
                               .Set("PushUser",Environment.UserName)
                               .Set("Major",Major)
                               .Set("Minor",Minor)
+                              .Set("IsFullyProcessed",false)
                               .Run();
                 // The Version edge is what Latest follows, so a vertex created without it can
                 // never be found again as the latest.

@@ -139,9 +139,10 @@ namespace BIMBook
             return models;
         }
         /// <summary>
-        /// Recalculates every knot of the latest version, then each ingredient over all its knots;
-        /// the returned dictionary is fixed and does not carry the results.
+        /// Recalculates every knot of the latest version, then each ingredient over all its knots,
+        /// and marks the version as fully processed.
         /// </summary>
+        [MultiReturn("ProcessedIngredients", "Errors")]
         public static Dictionary<String, Object> PostProcess(ProcessedModel Model)
         {
             List<String> Errors = new List<String>();
@@ -181,8 +182,9 @@ namespace BIMBook
                     kv.Value.Calculate();
                     kv.Value.UpdateCalculationResults();
                 }
+                Model.Owner.Database.Update(LatestVer.ORID).Set("IsFullyProcessed", true).Run();
             }
-            return new Dictionary<string, object> { { "ProcessedIngredients", null } };
+            return new Dictionary<string, object> { { "ProcessedIngredients", ProIngredients.Values.ToList() }, { "Errors", Errors } };
         }
 
         /// <summary>
@@ -234,10 +236,10 @@ namespace BIMBook
                         Recipe r = new Recipe(Model.Owner, Template, null, recipeDoc, true);
                         Template.AddRecipe(r);
                     }
-                    // All ProcessedIngredients in the database are read, not only those of this
-                    // model.
                     List<ODocument> ingredients = Model.Owner.Database.Select()
                       .From("ProcessedIngredients")
+                      .Where("Version")
+                      .Equals(LatestVer.ORID)
                       .OrderBy("RecipeCode")
                       .ToList();
                     foreach (ODocument in_Ingredient in ingredients)
@@ -247,8 +249,7 @@ namespace BIMBook
                         bool Found = false;
                         int iIndex = 0;
                         Recipe FoundRecipe = null;
-                        // The scan does not stop on a match, so an ingredient can be added under
-                        // more than one starting recipe whose prefix fits.
+                        // The scan stops at the first starting recipe that takes the ingredient.
                         while (!Found && iIndex < Template.StartingRecipes.Count)
                         {
                             String Wildcard = Template.StartingRecipes[iIndex].Wildcard;
@@ -262,6 +263,7 @@ namespace BIMBook
                                 if (FoundRecipe != null)
                                 {
                                     FoundRecipe.AddIngredient(ingredient, indexCode);
+                                    Found = true;
                                 }
                             }
                             iIndex++;

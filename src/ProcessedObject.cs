@@ -128,11 +128,9 @@ namespace BIMBook
         /// <returns></returns>
         public static ProcessedObject ByRevitGuidAndKot(ProcessedKnot knot, String revitObjectGuid)
         {
-            // The traversal filters on class ProcessedParameters, while ProcessedObject vertices
-            // have class ProcessedObjects.
             String sql = new OTraverse(knot.ORID)
                 .Out("ContainsObject")
-                .WhereClass("ProcessedParameters")
+                .WhereClass("ProcessedObjects")
                 .ToString();
             List<ODocument> ProcessedObjects = knot.Owner.Database.Select()
                                                           .From("(" + sql + ")")
@@ -167,8 +165,8 @@ namespace BIMBook
         }
     }
     /// <summary>
-    /// One stored parameter value of a processed object; name and shared guid are read from the
-    /// JSON Definition field on each access.
+    /// One stored parameter value of a processed object, stored under the cost parameter's name;
+    /// the shared guid is read from the JSON Definition field on each access.
     /// </summary>
     public class ProcessedParameter
     {
@@ -202,11 +200,7 @@ namespace BIMBook
         }
         internal String Name
         {
-            get
-            {
-                ParamOrigin Origin = JsonConvert.DeserializeObject<ParamOrigin>(this._vertex["Definition"].ToString());
-                return Origin.definition.Name;
-            }
+            get => this._vertex["Name"].ToString();
         }
         internal ProcessedParameter(ProcessedObject parent, RevitParameter parameter, String value,String units)
         {

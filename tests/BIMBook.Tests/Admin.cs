@@ -80,7 +80,8 @@ namespace BIMBook.Tests
 
         /// <summary>
         /// A small cookbook: parameters Length, Width and Type Code (the default recipe parameter),
-        /// an aggregate function "Total" with the given formula, an aggregate definition "ByWidth" on
+        /// an aggregate function "Total" with the given formula (the ingredient uses none when it is
+        /// null), an aggregate definition "ByWidth" on
         /// Width, the calculation Area = L*B, phase Design, discipline Civil, option Base,
         /// ingredient P.A.B.3, its BI knot on Type Code = "W1", its IC knot for phase Design, and
         /// recipes A (root of template Standard) and A.B under it.
@@ -93,7 +94,7 @@ namespace BIMBook.Tests
             TypeCode = Parameter("Type Code", "Assembly Code", "-");
             Edge("DefaultRecipeParameter", Book.ORID, TypeCode.ParamORID);
             OpenBook();
-            Vertex("AggregateFunctions", "Name", "Total", "Description", "aggregates the groups", "Formula", formula);
+            Vertex("AggregateFunctions", "Name", "Total", "Description", "aggregates the groups", "Formula", formula ?? "");
             ODocument definition = Vertex("AggregateDefinitions", "Name", "ByWidth", "Description", "groups by width",
                 "AggregateAuto", auto, "AggregateOnEstimateCode", onCode, "MatchingValue", null);
             Edge("OnParameter", definition.ORID, Width.ParamORID);
@@ -104,7 +105,7 @@ namespace BIMBook.Tests
             Ok<Calculation>(Calculation.ByJSON(Book, Json("ORID", "NEW", "Name", "Area", "Description", "wall area", "Formula", "L*B",
                 "Parameters", "L,B", "Units", "m2", "Constants", new object[0], "CalculationParameters", new[] {
                     new { ParamInFormula = "L", AssociatedParam = "Length" }, new { ParamInFormula = "B", AssociatedParam = "Width" } })), "Calculation");
-            Ok<Ingredient>(Ingredient.ByJSON(Book, IngredientJson("NEW", "Total", "ByWidth")), "Ingredient");
+            Ok<Ingredient>(Ingredient.ByJSON(Book, IngredientJson("NEW", formula == null ? "-" : "Total", "ByWidth")), "Ingredient");
             Ok<BIKnot>(BIKnot.ByJSON(Book, Json("ORID", "NEW", "Book", BookName, "Ingredient", "P.A.B.3", "MatchingParameter", "Type Code",
                 "MatchingValue", "W1", "DesignPhase", "-", "Discipline", "-", "ModelOption", "-")), "BIKnot");
             Ok<ICKnot>(ICKnot.ByJSON(Book, Json("ORID", "NEW", "Ingredient", "P.A.B.3", "Calculation", "Area",
