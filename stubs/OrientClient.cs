@@ -41,6 +41,8 @@ namespace Orient.Client
             set { Fields[name] = value; }
         }
         public bool HasField(string name) { return Fields.ContainsKey(name); }
+        /// <summary>Class names are matched without regard to case.</summary>
+        internal bool IsOf(string className) { return OClassName.Equals(className, StringComparison.OrdinalIgnoreCase); }
         internal virtual ODocument Copy() { return new ODocument(ORID, OClassName, Fields); }
     }
 
@@ -74,6 +76,7 @@ namespace Orient.Client
 
         internal IEnumerable<ODocument> Records { get { return _records; } }
         internal IEnumerable<OEdge> Edges { get { return _records.OfType<OEdge>(); } }
+        internal IEnumerable<ODocument> OfClass(string className) { return _records.Where(d => d.IsOf(className)); }
 
         internal ODocument Get(ORID orid)
         {
@@ -174,7 +177,7 @@ namespace Orient.Client
             if (!incoming && !outgoing) return null;
             string edgeClass = field.Substring(incoming ? 3 : 4);
             List<ORID> edges = store.Edges
-                .Where(e => e.OClassName.Equals(edgeClass, StringComparison.OrdinalIgnoreCase) && (incoming ? e.In : e.Out) == doc.ORID)
+                .Where(e => e.IsOf(edgeClass) && (incoming ? e.In : e.Out) == doc.ORID)
                 .Select(e => e.ORID).ToList();
             return edges.Count == 0 ? null : edges;
         }
@@ -229,7 +232,7 @@ namespace Orient.Client
             lock (_db.Store.Lock)
             {
                 foreach (ORID end in new[] { _from, _to })
-                    if (_db.Store.Get(end) == null || _db.Store.Get(end) is OEdge)
+                    if (!(_db.Store.Get(end) is ODocument vertex) || vertex is OEdge)
                         throw new InvalidOperationException("Cannot create edge " + _class + ": vertex " + end + " is not stored");
                 _fields["out"] = _from;
                 _fields["in"] = _to;
@@ -260,7 +263,7 @@ namespace Orient.Client
             lock (_db.Store.Lock)
             {
                 List<OEdge> edges = _db.Store.Edges.Where(e =>
-                    (_class == null || e.OClassName.Equals(_class, StringComparison.OrdinalIgnoreCase)) &&
+                    (_class == null || e.IsOf(_class)) &&
                     (_from == null || e.Out == _from) && (_to == null || e.In == _to)).ToList();
                 edges.ForEach(_db.Store.Remove);
                 return edges.Count;
@@ -294,8 +297,7 @@ namespace Orient.Client
         {
             lock (_db.Store.Lock)
             {
-                List<ODocument> vertices = _db.Store.Records.Where(d => !(d is OEdge) &&
-                    d.OClassName.Equals(_class, StringComparison.OrdinalIgnoreCase) && Matches(_db.Store, d)).ToList();
+                List<ODocument> vertices = _db.Store.OfClass(_class).Where(d => !(d is OEdge) && Matches(_db.Store, d)).ToList();
                 foreach (ODocument vertex in vertices)
                 {
                     _db.Store.Edges.Where(e => e.Out == vertex.ORID || e.In == vertex.ORID).ToList().ForEach(_db.Store.Remove);
@@ -321,7 +323,7 @@ namespace Orient.Client
             {
                 List<ODocument> records = _orid != null
                     ? new[] { _db.Store.Get(_orid) }.Where(d => d != null).ToList()
-                    : _db.Store.Records.Where(d => d.OClassName.Equals(_class, StringComparison.OrdinalIgnoreCase) && Matches(_db.Store, d)).ToList();
+                    : _db.Store.OfClass(_class).Where(d => Matches(_db.Store, d)).ToList();
                 foreach (ODocument record in records)
                     foreach (var field in _fields) record[field.Key] = field.Value;
                 return records.Count;
@@ -579,7 +581,7 @@ namespace Orient.Client
                 return doc == null ? new List<ODocument>() : new List<ODocument> { doc };
             }
             string className = Next(Kind.Word).Text;
-            return _store.Records.Where(d => d.OClassName.Equals(className, StringComparison.OrdinalIgnoreCase)).ToList();
+            return _store.OfClass(className).ToList();
         }
 
         private class Step
@@ -588,7 +590,7 @@ namespace Orient.Client
             internal List<string> Labels = new List<string>();
             internal bool Follows(ODocument edge)
             {
-                return Labels.Count == 0 || Labels.Any(l => l.Equals(edge.OClassName, StringComparison.OrdinalIgnoreCase));
+                return Labels.Count == 0 || Labels.Any(edge.IsOf);
             }
         }
 
