@@ -66,15 +66,13 @@ Show("Recipe.ByJSON", Recipe.ByJSON(book, "{\"ORID\":\"NEW\",\"RecipeLink\":\"-\
 Show("Recipe.ByJSON", Recipe.ByJSON(book, "{\"ORID\":\"NEW\",\"RecipeLink\":\"2\",\"Template\":\"-\",\"Name\":\"Concrete works\",\"Code\":\"21\",\"Wildcard\":\"21*\",\"Aggregate\":true,\"ShowDetail\":false,\"Show\":true}"));
 Show("Recipe.ByJSON", Recipe.ByJSON(book, "{\"ORID\":\"NEW\",\"RecipeLink\":\"21\",\"Template\":\"-\",\"Name\":\"Concrete walls\",\"Code\":\"21.11\",\"Wildcard\":\"21.11*\",\"Aggregate\":true,\"ShowDetail\":false,\"Show\":true}"));
 Show("Recipe.ByJSON", Recipe.ByJSON(book, "{\"ORID\":\"NEW\",\"RecipeLink\":\"21\",\"Template\":\"-\",\"Name\":\"Formwork\",\"Code\":\"21.12\",\"Wildcard\":\"21.12*\",\"Aggregate\":true,\"ShowDetail\":false,\"Show\":true}"));
-Show("RevitParameter.MachingParametersByBook", RevitParameter.MachingParametersByBook(book));
-Show("RevitParameter.ByBook", RevitParameter.ByBook(book));
+var matching = Show("RevitParameter.MachingParametersByBook", RevitParameter.MachingParametersByBook(book))["Assembly Code"];
+var parameters = Show("RevitParameter.ByBook", RevitParameter.ByBook(book))["Assembly Code"]["W-CONC"];
 Show("RevitParameter.AggregateParamtersByBook", RevitParameter.AggregateParamtersByBook(book, null, null));
 Show("Ingredient.ByBook", Ingredient.ByBook(book));
 
 // A model: three walls of type W-CONC (length, thickness, height in m).
 var walls = new[] { ("wall-1", "4", "0.25", "3"), ("wall-2", "2", "0.25", "3"), ("wall-3", "6", "0.5", "3") };
-var parameters = Show("RevitParameter.ByBook", RevitParameter.ByBook(book))["Assembly Code"]["W-CONC"];
-var matching = RevitParameter.MachingParametersByBook(book)["Assembly Code"];
 var byRevitModel = Show("ProcessedModel.ByRevitModel", ProcessedModel.ByRevitModel(book, "a3c9e8f0-5b7d-4c61-9e2a-0d4f6b8c1e27", "bim360://example/house",
     "House.rvt", "RVT", Guid.NewGuid().ToString(), DateTime.Now, DesignPhase.ByDatabase(book)[0], Discipline.ByDatabase(book)[0], null));
 var model = (ProcessedModel)byRevitModel["ProcessedModel"];
