@@ -24,10 +24,17 @@ namespace BIMBook.Tests
 
         private ModelVersion NewVersion(DateTime pushed, string phase = "Design")
         {
+            return NewVersion(pushed, out _, phase);
+        }
+
+        private ModelVersion NewVersion(DateTime pushed, out ProcessedModel model, string phase = "Design")
+        {
             DesignPhase designPhase = DesignPhase.ByDatabase(Book).FirstOrDefault(p => p.Name == phase)
                 ?? Ok<DesignPhase>(DesignPhase.ByJSON(Book, Json("ORID", "NEW", "Name", phase, "Description", phase)), "DesignPhase");
-            return (ModelVersion)ProcessedModel.ByRevitModel(Book, FileGuid, "bim360://house", "House.rvt", "RVT", Guid.NewGuid().ToString(),
-                pushed, designPhase, null, null)["Version"];
+            var output = ProcessedModel.ByRevitModel(Book, FileGuid, "bim360://house", "House.rvt", "RVT", Guid.NewGuid().ToString(),
+                pushed, designPhase, null, null);
+            model = (ProcessedModel)output["ProcessedModel"];
+            return (ModelVersion)output["Version"];
         }
 
         /// <summary>
@@ -36,7 +43,7 @@ namespace BIMBook.Tests
         /// </summary>
         private ProcessedModel Process(DateTime pushed, params (string Id, string Code, string L, string B)[] elements)
         {
-            ModelVersion version = NewVersion(pushed);
+            ModelVersion version = NewVersion(pushed, out ProcessedModel model);
             foreach (var group in elements.GroupBy(e => e.Code))
             {
                 var knots = new List<ProcessedKnot>();
@@ -53,7 +60,7 @@ namespace BIMBook.Tests
                     ProcessedParameter.ByRevitParam(processedObject, Width, element.B, "m");
                 }
             }
-            return ProcessedModel.UnfinishedByBook(Book).Single();
+            return model;
         }
 
         private static string Groups(IEnumerable<AggregatedGroup> groups)
@@ -66,6 +73,7 @@ namespace BIMBook.Tests
         {
             Cookbook();
             ProcessedModel model = Process(Monday, House[0]);
+            Assert.Equal(model.ORID, ProcessedModel.UnfinishedByBook(Book).Single().ORID);
             Assert.Equal(Guid.Parse(FileGuid), model.FileGuid);
             Assert.Equal("House.rvt", model.CadFile);
             ModelVersion first = ModelVersion.Latest(model);
