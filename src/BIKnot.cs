@@ -259,17 +259,17 @@ namespace BIMBook
                         Errors.Add(ex.Message);
                     }
                 }               
-                // When creation failed, Knot is null and this line throws. When the ORID was not
+                // When creation failed, Knot is null and no links are made. When the ORID was not
                 // NEW, the lookup above filters @rid with a plain string.
-                var em = Book.Database.Query("SELECT FROM(TRAVERSE out() FROM  " + Knot._vertex.ORID.RID + ") WHERE @class <> BIKnots");
+                var em = Knot == null ? null : Book.Database.Query("SELECT FROM(TRAVERSE out() FROM  " + Knot._vertex.ORID.RID + ") WHERE @class <> 'BIKnots'");
                 // Ingredient and matching parameter edges are added only when the knot has no
                 // outgoing vertices besides itself. This avoids duplicate links on an update.
-                if (em.Count == 0)
+                if (em != null && em.Count == 0)
                 {
                     // The ingredient code needs at least four dot-separated parts. "P.A.B.3"
-                    // matches prefix P, code A.B and index 3. Fewer parts throw.
+                    // matches prefix P, code A.B and index 3. Fewer parts find no ingredient.
                     string[] IngrSplit = Definition.Ingredient.Split('.');
-                    FoundDocs = Book.Database.Select()
+                    FoundDocs = IngrSplit.Length < 4 ? new List<ODocument>() : Book.Database.Select()
                         .From("Ingredients")
                         .Where("RecipeCode").Equals(IngrSplit[1] + "." + IngrSplit[2])
                         .And("RecipeCodePrefix").Equals(IngrSplit[0])

@@ -61,7 +61,7 @@ namespace BIMBook
 
 		public static Book ByName(string BookName, string Host, int Port, string User, string Passwd)
 		{
-			var db = new ODatabase(Host, Port, "BIMBook", ODatabaseType.Graph, "root", Passwd);
+			var db = new ODatabase(Host, Port, "BIMBook", ODatabaseType.Graph, User, Passwd);
 			var book = new Book(db, BookName, Host, Port);
 			// A null vertex means the cookbook lookup failed; the connection is disposed before
 			// throwing so no socket stays open.

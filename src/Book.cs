@@ -94,7 +94,7 @@ namespace BIMBook
         {
             if (_owner != null)
             {
-                this.Owner.Database.Update(this.ORID)
+                this.Database.Update(this.ORID)
                  .Set("Name", Definition.Name)
                  .Set("Description", Definition.Description)
                 .Run();
@@ -322,13 +322,15 @@ namespace BIMBook
                         {
                             double x = double.Parse(_value) * _count;
                             _count = _count + toAdd.Count;
-                            x = (x + double.Parse(toAdd.Value)) / _count;
+                            x = (x + double.Parse(toAdd.Value) * toAdd.Count) / _count;
                             _value = x.ToString();
                         }
                         break;
+                    // The counts add, and the unity value is the added group's: "2 x 12" merged
+                    // with "1 x 5" gives "3 x 5".
                     case "countunityvalue()":
                         _count = _count + toAdd.Count;
-                        _value = _count.ToString() + " x " + _value;
+                        _value = _count.ToString() + " x " + toAdd.Value.Split(new[] { " x " }, StringSplitOptions.None).Last();
                         break;
                     // firstOf() keeps the value already held and only fills it when it is null.
                     case "firstOf()":
@@ -592,12 +594,12 @@ namespace BIMBook
             _knots.Add(knot);
         }
         /// <summary>
-        /// Requires _knots to be set by a full load or by AddKnot. _groups is not cleared, so
-        /// running Aggregate again merges the knot groups in a second time.
+        /// Requires _knots to be set by a full load or by AddKnot. _groups is rebuilt from the
+        /// knots on every run, so running Aggregate again gives the same groups.
         /// </summary>
         internal void Aggregate()
         {
-            if (_groups == null) _groups = new Dictionary<string, AggregatedGroup>();
+            _groups = new Dictionary<string, AggregatedGroup>();
             foreach (ProcessedKnot processedKnot in _knots)
             {
                 foreach (KeyValuePair<string, AggregatedGroup> pair in processedKnot.ObjectGroups)
@@ -672,13 +674,13 @@ namespace BIMBook
                                         {
                                             double x = double.Parse(newvalue) * count;
                                             count = count + pair.Value.Count;
-                                            x = (x + double.Parse(pair.Value.Value)) / count;
+                                            x = (x + double.Parse(pair.Value.Value) * pair.Value.Count) / count;
                                             newvalue = x.ToString();
                                         }
                                         break;
                                     case "countunityvalue()":
                                         count = count + pair.Value.Count;
-                                        newvalue = count.ToString() + " x " + pair.Value.Value;
+                                        newvalue = count.ToString() + " x " + pair.Value.Value.Split(new[] { " x " }, StringSplitOptions.None).Last();
                                         break;
                                     default:
                                         break;

@@ -90,6 +90,11 @@ namespace BIMBook
                         }
                     }
                 }
+                // Parameter mappings come from the UsesParameter edges.
+                foreach (JSONCalculationParameterDef param in new JSONCalculationDef(this).CalculationParameters ?? new List<JSONCalculationParameterDef>())
+                {
+                    AddParameter(param.ParamInFormula, param.AssociatedParam);
+                }
             }
             else
             {
@@ -98,9 +103,6 @@ namespace BIMBook
                     if (constant.ParamInFormula == arSomeArgument.getArgumentName()) arSomeArgument.setArgumentValue(constant.Value);
                     else _calculation.defineArgument(constant.ParamInFormula, constant.Value);
                 }
-                // Parameter mappings are only filled from a JSON definition. A calculation read
-                // from the database gets none here, so Calculate finds
-                // _parameterArgumentDictionary null.
                 foreach(JSONCalculationParameterDef param in _definition.CalculationParameters)
                 {
                     AddParameter(param.ParamInFormula, param.AssociatedParam);
@@ -161,7 +163,7 @@ namespace BIMBook
         }
 
         /// <summary>
-        /// Returns null on success or the exception message. Units are not rewritten here.
+        /// Returns null on success or the exception message.
         /// </summary>
         internal string Update(JSONCalculationDef Definition)
         {
@@ -173,6 +175,7 @@ namespace BIMBook
                     .Set("Formula", Definition.Formula)
                     .Set("Constants", Definition.ConstantsAsJSON)
                     .Set("Parameters", Definition.Parameters)
+                    .Set("Units", Definition.Units)
                     .Run();
             }
             catch (Exception e)
@@ -222,6 +225,8 @@ namespace BIMBook
                             else errMsgs.Add(String.Format("Parameter {0} not unique by name", param.AssociatedParam));
 
                         }
+                        // Rebuilt now that its parameter edges exist.
+                        thisCalc = new Calculation(Book, thisCalc._vertex);
                         Dictionary<string, Object> output = new Dictionary<string, object>
                         {
                             {"Calculation", thisCalc },
@@ -242,7 +247,8 @@ namespace BIMBook
                 else
                 {
                     thisCalc = new Calculation(Book, objList[0]);
-                    thisCalc.Update(def);
+                    string updateError = thisCalc.Update(def);
+                    if (updateError != null) errMsgs.Add(updateError);
                     // Returns the Parameters vertices this calculation points to through
                     // UsesParameter.
                     List<ODocument> outboundList = Book.Database.Select("EXPAND(in)").From("UsesParameter").Where("out").Equals(thisCalc.ORID).ToList();
@@ -284,6 +290,8 @@ namespace BIMBook
                             else errMsgs.Add(String.Format("Parameter {0} not unique by name", param.AssociatedParam));
                         }
                     }
+                    // Rebuilt from the updated record and edges.
+                    thisCalc = new Calculation(Book, Book.Database.Select().From("Calculations").Where("@rid").Equals(thisCalc.ORID).ToList()[0]);
 
                     Dictionary<string, Object> output = new Dictionary<string, object>
                     {
@@ -335,12 +343,12 @@ namespace BIMBook
                         string parameterValue = Object.ParameterValue(parameterIdentifier)?.Value;
                         try
                         {
-                            // An unparsable or missing value leaves the argument at its previous
-                            // value, which is 0 or the value from the last object calculated.
+                            // A missing or unparsable value gives no result for this object.
                             ar.setArgumentValue(Double.Parse(parameterValue));
                         }
                         catch (Exception ex)
                         {
+                            return null;
                         }
                     }
                 }

@@ -51,7 +51,8 @@ namespace BIMBook
                 JSONbaseItemDef def = JsonConvert.DeserializeObject<JSONbaseItemDef>(JSON);
                 bool create = false;
                 // ORID must be present in the JSON, since a null value throws on ToUpper.
-                if (def.ORID.ToUpper().Equals("NEW"))
+                if (def == null) errMsgs.Add("JSON empty");
+                else if (def.ORID.ToUpper().Equals("NEW"))
                 {
                     create = true;
                     objList = Book.Database.Select().From("DesignPhases").Where("Name").Equals(def.Name).ToList();

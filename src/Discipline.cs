@@ -49,7 +49,8 @@ namespace BIMBook
             {
                 JSONbaseItemDef def = JsonConvert.DeserializeObject<JSONbaseItemDef>(JSON);
                 // ORID must be present in the JSON, since a null value throws on ToUpper.
-                if (def.ORID.ToUpper().Equals("NEW"))
+                if (def == null) errMsgs.Add("JSON empty");
+                else if (def.ORID.ToUpper().Equals("NEW"))
                 {
                     objList = Book.Database.Select().From("Disciplines").Where("Name").Equals(def.Name).ToList();
                     if (objList.Count == 0)

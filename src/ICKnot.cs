@@ -171,13 +171,11 @@ namespace BIMBook
             {
                 fit = _designPhase.Keys.Intersect(Knot.DesignPhases.Keys).Count() > 0;
             }
-            if (fit && _discipline == null) fit = true;
-            else
+            if (_discipline != null)
             {
                 fit = fit || _discipline.Keys.Intersect(Knot.Disciplines.Keys).Count() > 0;
             }
-            if (fit && _modelOption == null) fit = true;
-            else
+            if (_modelOption != null)
             {
                 fit = fit || _modelOption.Keys.Intersect(Knot.ProjectOptions.Keys).Count() > 0;
             }
@@ -248,16 +246,16 @@ namespace BIMBook
                     }
                 }
 
-                // Link with Ingredient
-                result =  Book.Database.Query("SELECT FROM (TRAVERSE out() FROM " + ic.ORID.RID
-                    + ") WHERE @class = Calculations");
+                // Link with Ingredient; a knot that could not be created gets no links
+                result = ic == null ? null : Book.Database.Query("SELECT FROM (TRAVERSE out() FROM " + ic.ORID.RID
+                    + ") WHERE @class = 'Calculations'");
                 // An existing calculation is taken as proof that the knot is already linked, so
                 // nothing is relinked or changed for an existing knot.
-                if(result.Count == 0)
+                if(result != null && result.Count == 0)
                 {
                     // Not already linked to an ingredient and recipe
                     string[] codes = def.Ingredient.Split('.');
-                    result = Book.Database.Select()
+                    result = codes.Length < 4 ? new List<ODocument>() : Book.Database.Select()
                         .From("Ingredients")
                         .Where("RecipeCode")
                         .Equals(codes[1] + "." + codes[2])

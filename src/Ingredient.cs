@@ -310,8 +310,8 @@ namespace BIMBook
         }
 
         /// <summary>
-        /// Edges are re-added on every update. Whether duplicates can appear depends on the edge
-        /// creation, since failures are swallowed.
+        /// Edges are re-added on every update; each replaces the ingredient's earlier edge of its
+        /// class, and a failure to create one is thrown to the caller.
         /// </summary>
         internal void Update (JSONIngredientDef Definition)
         {
@@ -330,20 +330,22 @@ namespace BIMBook
 
         internal void CreateAggregateFunctionEdge(Book Book, JSONIngredientDef Definition)
         {
-            // "-" clears the edge. Only the first vertex matching the name is linked, and an
-            // unknown name does nothing.
+            // "-" clears the edge. Only the first vertex matching the name is linked, and it
+            // replaces the earlier link; an unknown name does nothing.
             if (Definition.AggregateFunction != "-")
             { 
                 List<ODocument> objList = Book.Database.Select().From("AggregateFunctions").Where("Name").Equals(Definition.AggregateFunction).ToList();
 
                 if (objList.Count > 0)
                 {
+                    Book.Database.Delete.Edge("AggregateUsing").From(this.ORID).Run();
                     try
                     {
                         OEdge ed = Book.Database.Create.Edge("AggregateUsing").From(_vertex.ORID).To(objList[0].ORID).Run();
                     }
                     catch (Exception e)
                     {
+                        throw;
                     }
                 }
             }
@@ -361,12 +363,14 @@ namespace BIMBook
 
                 if (objList.Count > 0)
                 {
+                    Book.Database.Delete.Edge("UnitedBy").From(this.ORID).Run();
                     try
                     {
                         OEdge ed = Book.Database.Create.Edge("UnitedBy").From(_vertex.ORID).To(objList[0].ORID).Run();
                     }
                     catch (Exception e)
                     {
+                        throw;
                     }
                 }
             }

@@ -118,15 +118,16 @@ namespace BIMBook
             }
         }
         /// <summary>
-        /// Orders by PushTime ascending and takes the last row, so the newest push wins; returns
-        /// null when the model has no versions.
+        /// Orders the expanded versions by PushTime ascending and takes the last row, so the newest
+        /// push wins; returns null when the model has no versions.
         /// </summary>
         public static ModelVersion Latest(ProcessedModel Model)
         {
-            List<ODocument> vertices = Model.Owner.Database.Select("EXPAND(in)")
+            List<ODocument> vertices = Model.Owner.Database.Select()
+                                            .From(new OSqlSelect().Select("EXPAND(in)")
                                             .From("Version")
                                             .Where("out")
-                                            .Equals(Model.ORID)
+                                            .Equals(Model.ORID))
                                             .OrderBy("PushTime")
                                             .ToList();
             if (vertices.Count == 0) return null;

@@ -106,10 +106,13 @@ namespace BIMBook
 		/// </summary>
 		public static List<ProcessedModel> UnfinishedByBook ( Book Book)
         {
-            // This select is not limited to the given book; every open VersionKnots vertex in the
-            // database is scanned.
+            // Only the versions of the book's own models are scanned.
+            String sql = new OTraverse(Book.ORID)
+                .Out("HasProcessedModel", "Version")
+                .WhereClass("VersionKnots")
+                .ToString();
             List<ODocument> vertices = Book.Database.Select()
-                                                    .From("VersionKnots")
+                                                    .From("(" + sql + ")")
                                                     .Where("IsFullyProcessed")
                                                     .Equals(false)
                                                     .ToList();
@@ -131,7 +134,7 @@ namespace BIMBook
                     if (!dicModels.ContainsKey( in_Models[0]["FileGuid"].ToString()))
                     {
                         model = new ProcessedModel(Book, in_Models[0]);
-                        dicModels.Add(model.FileGuid.ToString(), model);
+                        dicModels.Add(in_Models[0]["FileGuid"].ToString(), model);
                         models.Add(model);
                     }
                 }
@@ -256,8 +259,7 @@ namespace BIMBook
                             // Drops the last wildcard character, e.g. "12*" becomes the prefix
                             // "12"; an empty Wildcard throws here.
                             Wildcard = Wildcard.Substring(0, Wildcard.Length - 1);
-                            // Substring throws when a RecipeCode is shorter than the prefix.
-                            if (ingredient.RecipeCode.Substring(0,Wildcard.Length).Equals(Wildcard))
+                            if (ingredient.RecipeCode.StartsWith(Wildcard, StringComparison.Ordinal))
                             {
                                 FoundRecipe = Template.StartingRecipes[iIndex].FindChild(ingredient.RecipeCode);
                                 if (FoundRecipe != null)
@@ -345,6 +347,7 @@ namespace BIMBook
                             else if(topRecipe.Code.Contains("z"))
                             {
                                 worksheet.Cells[row, 1, row, endCol].StyleName = "z";
+                                row++;
                             }
 
                             if(topRecipe.HasIngredients)

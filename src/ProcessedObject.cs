@@ -57,12 +57,11 @@ namespace BIMBook
             
         }
         /// <summary>
-        /// Throws NullReferenceException when no parameter was ever added, since the dictionary is
-        /// created lazily.
+        /// Returns null when the object has no parameter of that name, also when none was ever added.
         /// </summary>
         internal ProcessedParameter ParameterValue (String parameterName)
         {
-            if (this._processedParameters.ContainsKey(parameterName))
+            if (this._processedParameters != null && this._processedParameters.ContainsKey(parameterName))
                 return (this._processedParameters[parameterName]);
             else
                 return null;
@@ -109,10 +108,12 @@ namespace BIMBook
             {
                 foreach (ProcessedKnot Knot in Knots)
                 {
-                    Knot.Owner.Database.Create.Edge("ContainsObject")
-                        .From(Knot.ORID)
-                        .To(PObject.ORID)
-                        .Run();
+                    // A knot that already contains the object is not linked again.
+                    if (Knot.Owner.Database.Select().From("ContainsObject").Where("out").Equals(Knot.ORID).And("in").Equals(PObject.ORID).ToList().Count == 0)
+                        Knot.Owner.Database.Create.Edge("ContainsObject")
+                            .From(Knot.ORID)
+                            .To(PObject.ORID)
+                            .Run();
                 }
                 return PObject;
             }

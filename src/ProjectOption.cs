@@ -56,7 +56,8 @@ namespace BIMBook
                 var Definition = JsonConvert.DeserializeObject<JSONbaseItemDef>(JSON);
                 // "NEW" is matched without regard to case. A null ORID in the JSON throws here,
                 // outside any try block.
-                if (Definition.ORID.ToUpper().Equals("NEW"))
+                if (Definition == null) Errors.Add("JSON empty");
+                else if (Definition.ORID.ToUpper().Equals("NEW"))
                 {
                     FoundDocs = Book.Database.Select()
                         .From("ModelOptions")

@@ -297,7 +297,10 @@ namespace BIMBook
 
                     if (result.Count > 0)
                     {
+                        // The existing recipe is left as it is: nothing is updated or relinked.
                         errors.Add(string.Format("Recipe {0} already in database!", definition.Code));
+                        return new Dictionary<string, object>
+                        { { "Recipes", r }, { "Errors", errors } };
                     }
                     else
                         missing = true;
@@ -432,9 +435,8 @@ namespace BIMBook
                     }
                 }
 
-                // If the creation above failed, r is null and r.ORID throws here; that exception
-                // is not caught.
-                if(template != null)
+                // If the creation above failed, r is null and nothing is linked.
+                if(template != null && r != null)
                 {
                     result = db.Select()
                         .From("HasRecipe")
@@ -495,9 +497,8 @@ namespace BIMBook
                     string wildcard = _children[i].Wildcard;
                     // Strip of end
                     wildcard = wildcard.Substring(0, wildcard.Length - 1);
-                    // Throws when Code is shorter than the stripped wildcard, or when a Wildcard
-                    // is empty, because Substring gets a negative length.
-                    if(Code.Substring(0, wildcard.Length).Equals(wildcard))
+                    // An empty Wildcard throws above, because Substring gets a negative length.
+                    if(Code.StartsWith(wildcard, StringComparison.Ordinal))
                     {
                         Recipe r = _children[i].FindChild(Code);
                         if (r != null)

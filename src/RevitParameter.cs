@@ -86,7 +86,7 @@ namespace BIMBook
         /// <summary>
         /// JSON Formated Definition of Revit Parameter
         /// </summary>
-        public string Definition { get { return "{\"Type\": \"RVT\", \"Definition\":{ \"ORID\": \"" + RevitParamORID.RID + "\",\"ShareGuid\": \"" + SharedGuid + "\", \"Name\": \"" + NameInRevit + "\", \"Descripion\": \"" + Description + "\"}}"; } }
+        public string Definition { get { return "{\"Type\": \"RVT\", \"Definition\":{ \"ORID\": " + JsonConvert.ToString(RevitParamORID.RID) + ",\"ShareGuid\": " + JsonConvert.ToString(SharedGuid) + ", \"Name\": " + JsonConvert.ToString(NameInRevit) + ", \"Description\": " + JsonConvert.ToString(Description) + "}}"; } }
 
         /// <summary>
         /// Pairs a cost Parameters vertex with its RevitParameters vertex.
@@ -101,7 +101,7 @@ namespace BIMBook
 
         /// <summary>
         /// Follows the UsesModelParameter edge from the parameter to its Revit vertex. Returns null
-        /// when there is no edge. Several callers read NameInRevit without checking for null.
+        /// when there is no edge; the parameter dictionaries then leave the parameter out.
         /// </summary>
         [IsVisibleInDynamoLibrary(false)]
         internal static RevitParameter ByParameterDoc(Book Book, ODocument ParameterDoc)
@@ -202,14 +202,16 @@ namespace BIMBook
                     if(Definition.Delete)
                     {
                         // The two deletes run without a try block, so a failure escapes to the
-                        // caller. The result is then a null Parameter with no error.
+                        // caller. The result is then a null Parameter with no error. The Revit
+                        // vertex stays while other cost parameters still use it.
                         Book.Database.Delete.Vertex("Parameters")
                             .Where("@rid").Equals(new ORID(Definition.PORID))
                             .Run();
 
-                        Book.Database.Delete.Vertex("RevitParameters")
-                            .Where("@rid").Equals(new ORID(Definition.RORID))
-                            .Run();
+                        if (Book.Database.Select().From("UsesModelParameter").Where("in").Equals(new ORID(Definition.RORID)).ToList().Count == 0)
+                            Book.Database.Delete.Vertex("RevitParameters")
+                                .Where("@rid").Equals(new ORID(Definition.RORID))
+                                .Run();
                     }
                     else
                     {
@@ -291,8 +293,10 @@ namespace BIMBook
                             // repeated updates do not duplicate it.
                             if (Conn.Count == 0)
                                 Book.Database.Create.Edge("UsesModelParameter").From(Par.ORID).To(Rvt.ORID).Run();
+                            // Both vertices are read again, so the result shows the updated values.
                             return new Dictionary<string, Object>{
-                                                    { "Parameter", new RevitParameter(Book,Par, Rvt) },
+                                                    { "Parameter", new RevitParameter(Book, Book.Database.Select().From("Parameters").Where("@rid").Equals(Par.ORID).ToList()[0],
+                                                        Book.Database.Select().From("RevitParameters").Where("@rid").Equals(Rvt.ORID).ToList()[0]) },
                                                     { "Error", Error }};
                         }
                     }
@@ -315,11 +319,11 @@ namespace BIMBook
             List<ODocument> docList = Book.Database.Query(sqlQuery);
             Dictionary<string, RevitParameter> returnValue = new Dictionary<string, RevitParameter>();
             // The class filter leaves out the Book vertex, so [0] is the first DefaultRecipeParameter
-            // target. A null result from ByParameterDoc throws on the next line.
+            // target. It is skipped when it has no Revit parameter.
             if (docList.Count > 0)
             {
                 RevitParameter param = ByParameterDoc(Book, docList[0]);
-                returnValue.Add(param.NameInRevit, param);
+                if (param != null) returnValue.Add(param.NameInRevit, param);
             }
 
             // The traverse runs through Needs, NeedsWhat and MatchingOn, so it also reaches the
@@ -329,7 +333,7 @@ namespace BIMBook
             foreach (ODocument Doc in docList)
             {
                 var Param = ByParameterDoc(Book, Doc);
-                if (!returnValue.ContainsKey(Param.NameInRevit)) returnValue.Add(Param.NameInRevit, Param);
+                if (Param != null && !returnValue.ContainsKey(Param.NameInRevit)) returnValue.Add(Param.NameInRevit, Param);
             }
 
             return returnValue;
@@ -351,7 +355,7 @@ namespace BIMBook
             foreach (ODocument Doc in docList)
             {
                 var Param = ByParameterDoc(Ingredient.Owner, Doc);
-                if (!returnValue.ContainsKey(Param.NameInRevit)) returnValue.Add(Param.NameInRevit, Param);
+                if (Param != null && !returnValue.ContainsKey(Param.NameInRevit)) returnValue.Add(Param.NameInRevit, Param);
             }
 
             return returnValue;
@@ -435,7 +439,7 @@ namespace BIMBook
             foreach (ODocument Doc in docList)
             {
                 var Param = ByParameterDoc(Book, Doc);
-                if (!returnValue.ContainsKey(Param.NameInRevit)) returnValue.Add(Param.NameInRevit, Param);
+                if (Param != null && !returnValue.ContainsKey(Param.NameInRevit)) returnValue.Add(Param.NameInRevit, Param);
             }
             return returnValue;
         }

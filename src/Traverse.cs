@@ -54,9 +54,9 @@ namespace BIMBook
                 sqlStatement += String.Join(" ", new string[] { "", T.In, "(", _compiler.Value(T.In), ")" });
                 needComma = true;
             }
-            // Unlike the In and InE branches, no comma is added before OUTE here.
             if (_compiler.HasKey(T.OutE))
             {
+                if (needComma) sqlStatement += T.Comma;
                 sqlStatement += String.Join(" ", new string[] { "", T.OutE, "(", _compiler.Value(T.OutE), ")" });
                 needComma = true;
             }

@@ -74,10 +74,9 @@ namespace BIMBook
         }
         
         /// <summary>
-        /// Despite the name, this does not join the parts. Each non-empty value overwrites the
-        /// result, so it returns the value of the last listed key that has one. For example, with
-        /// "a"="x" and "b"="y", OrderedValue("a","b") gives "y" and OrderedValue("b","a") gives
-        /// "x". It returns "" when no listed key has a value.
+        /// Joins the non-empty values of the listed keys with spaces, in the order given. For
+        /// example, with "a"="x" and "b"="y", OrderedValue("a","b") gives "x y" and
+        /// OrderedValue("b","a") gives "y x". It returns "" when no listed key has a value.
         /// </summary>
         internal string OrderedValue(params string[] order)
         {
@@ -88,7 +87,7 @@ namespace BIMBook
                 value = Value(key);
                 if (!string.IsNullOrEmpty(value))
                 {
-                    result=value;
+                    result = result == "" ? value : result + " " + value;
                 }
             }
             return result;

@@ -52,7 +52,12 @@ namespace BIMBook.Tests
             Assert.Equal(new object[] { "Height", "mm", "Rvt Height", "guid-h" }, new[] { parameter["Name"], parameter["Units"], revit["Name"], revit["SharedGuid"] });
             Assert.Single(Db.Select().From("UsesModelParameter").ToList());
 
+            // A Revit parameter that another cost parameter shares stays until the last one goes.
+            RevitParameter depth = Parameter("Depth", "h", "m");
             RevitParameter.ByJSONForRevit(Book, update.Replace("\"Delete\":false", "\"Delete\":true"));
+            Assert.Equal("Rvt Height", Assert.Single(Db.Select().From("RevitParameters").ToList())["Name"]);
+            Assert.Equal(depth.ParamORID, Assert.Single(Db.Select().From("UsesModelParameter").ToList())["out"]);
+            RevitParameter.ByJSONForRevit(Book, Json("Param ORID", depth.ParamORID.RID, "ORID", depth.RevitParamORID.RID, "Delete", true));
             Assert.Empty(Db.Select().From("Parameters").ToList());
             Assert.Empty(Db.Select().From("RevitParameters").ToList());
             Assert.Empty(Db.Select().From("UsesModelParameter").ToList());
@@ -74,9 +79,9 @@ namespace BIMBook.Tests
             Assert.Equal("L", Db.Select().From("UsesParameter").ToList()[0]["ParamInFormula"]);
 
             string orid = ((Calculation)created["Calculation"]).ORID.RID;
-            Calculation updated = Ok<Calculation>(Calculation.ByJSON(Book, Definition("Width").Replace("NEW", orid)), "Calculation");
+            Calculation updated = Ok<Calculation>(Calculation.ByJSON(Book, Definition("Width").Replace("NEW", orid).Replace("L*B", "B*L")), "Calculation");
             Assert.Equal(new[] { "Width" }, Linked());
-            Assert.Equal("L*B", updated.Formula);
+            Assert.Equal("B*L", updated.Formula);
             Assert.Equal(new[] { "Height is missing in database" }, (List<string>)Calculation.ByJSON(Book, Definition("Width", "Height").Replace("NEW", orid))["Error"]);
         }
 
@@ -111,6 +116,11 @@ namespace BIMBook.Tests
             var byBook = Ingredient.ByBook(Book);
             Ingredient found = Assert.Single(byBook["Assembly Code"]["W1"]);
             Assert.Equal("P.A.B.3", found.FullCode);
+
+            // Another function replaces the link to the first.
+            Vertex("AggregateFunctions", "Name", "Number", "Description", "counts", "Formula", "count()");
+            Ok<Ingredient>(Ingredient.ByJSON(Book, IngredientJson(ingredient.RID, "Number", "ByWidth")), "Ingredient");
+            Assert.Equal(new[] { "Number" }, Db.Select("EXPAND(in)").From("AggregateUsing").Where("out").Equals(ingredient).ToList().Select(d => (string)d["Name"]));
 
             // An aggregate definition without a function keeps its UnitedBy edge; "-" drops an edge.
             Ok<Ingredient>(Ingredient.ByJSON(Book, IngredientJson(ingredient.RID, "-", "ByWidth")), "Ingredient");
@@ -148,7 +158,8 @@ namespace BIMBook.Tests
             ODocument child = Db.Select().From("Recipes").Where("Code").Equals("A.B").ToList()[0];
             Assert.Equal("A", Db.Select("EXPAND(out)").From("Child").Where("in").Equals(child.ORID).ToList()[0]["Code"]);
             Assert.Equal(2, Db.Select().From("HasRecipe").Where("out").Equals(template.ORID).ToList().Count);
-            Assert.Equal(new[] { "Recipe A already in database!" }, (List<string>)Recipe.ByJSON(Book, RecipeJson("NEW", "-", "Standard", "Walls", "A"))["Errors"]);
+            Assert.Equal(new[] { "Recipe A already in database!" }, (List<string>)Recipe.ByJSON(Book, RecipeJson("NEW", "-", "Standard", "Floors", "A"))["Errors"]);
+            Assert.Equal("Walls", Db.Select().From("Recipes").Where("Code").Equals("A").ToList()[0]["Name"]);
 
             Recipe moved = Ok<Recipe>(Recipe.ByJSON(Book, RecipeJson(child.ORID.RID, "-", "Standard", "Concrete walls", "A.B")), "Recipes");
             Assert.Empty(Db.Select().From("Child").ToList());
@@ -160,6 +171,11 @@ namespace BIMBook.Tests
         public void ParameterDictionariesCollectTheMatchingCalculationAndAggregateParameters()
         {
             Cookbook();
+            // A parameter without a Revit parameter is left out wherever it is reached.
+            ORID loose = Vertex("Parameters", "Name", "Loose", "Description", "no Revit parameter").ORID;
+            Edge("MatchingOn", Db.Select().From("BIKnots").ToList()[0].ORID, loose);
+            Edge("UsesParameter", Db.Select().From("Calculations").ToList()[0].ORID, loose);
+            Edge("OnParameter", Db.Select().From("AggregateDefinitions").ToList()[0].ORID, loose);
             Assert.Equal(new[] { "Assembly Code" }, RevitParameter.MachingParametersByBook(Book).Keys);
             Ingredient ingredient = Ingredient.ByBook(Book)["Assembly Code"]["W1"][0];
             Assert.Equal(new[] { "Rvt Length", "Rvt Width" }, RevitParameter.ByIngredient(ingredient, null, null).Keys.OrderBy(k => k));
@@ -171,6 +187,10 @@ namespace BIMBook.Tests
             OpenBook();
             Edge("DefaultRecipeParameter", Book.ORID, Parameter("Type Code", "Assembly Code", "-").ParamORID);
             Assert.Equal(new[] { "Assembly Code" }, RevitParameter.MachingParametersByBook(OpenBook()).Keys);
+            Db.Empty();
+            OpenBook();
+            Edge("DefaultRecipeParameter", Book.ORID, Vertex("Parameters", "Name", "Loose").ORID);
+            Assert.Empty(RevitParameter.MachingParametersByBook(OpenBook()));
         }
 
         [Fact]
@@ -189,6 +209,30 @@ namespace BIMBook.Tests
             AggregateDefinition next = definition.Next();
             Assert.Equal(new object[] { "ByLength", "Rvt Length", true, "x" }, new object[] { next.Name, next.Parameter.NameInRevit, next.AggregateAuto, next.MatchingValue });
             Assert.Null(next.Next());
+        }
+
+        [Fact]
+        public void AnICKnotFitsABIKnotThatSharesItsPhase()
+        {
+            Cookbook();
+            // A BI knot of no ingredient, so that it reaches no IC knot and only its own phase.
+            ORID knot = ((BIKnot)BIKnot.ByJSON(Book, Json("ORID", "NEW", "Ingredient", "P.X.Y.9", "MatchingParameter", "Type Code", "MatchingValue", "W5"))["BIKnot"]).ORID;
+            Edge("NeedsWhen", knot, Ok<DesignPhase>(DesignPhase.ByJSON(Book, Json("ORID", "NEW", "Name", "Tender", "Description", "tender")), "DesignPhase").ORID);
+            ICKnot icKnot = new ICKnot(Book, Db.Select().From("ICKnots").ToList()[0], null);
+            Assert.False(icKnot.FitsTrigger(new BIKnot(Book, Db.Select().From("BIKnots").Where("@rid").Equals(knot).ToList()[0], false)));
+            Edge("NeedsWhen", knot, Db.Select().From("DesignPhases").Where("Name").Equals("Design").ToList()[0].ORID);
+            Assert.True(icKnot.FitsTrigger(new BIKnot(Book, Db.Select().From("BIKnots").Where("@rid").Equals(knot).ToList()[0], false)));
+        }
+
+        [Fact]
+        public void QueryBuildersJoinEveryPartTheyAreGiven()
+        {
+            Cookbook();
+            ORID calculation = Db.Select().From("Calculations").ToList()[0].ORID;
+            // The Area calculation's two parameters, each reached through its UsesParameter edge.
+            Assert.Equal(2, Db.Query(new OTraverse(calculation).Out("UsesParameter").OutE("UsesParameter").WhereClass("Parameters").ToString()).Count);
+            var parts = new TraverseCompiler { { "a", "x" }, { "b", "" }, { "c", "y" } };
+            Assert.Equal("x y", parts.OrderedValue("a", "b", "c"));
         }
 
         [Fact]
@@ -212,9 +256,18 @@ namespace BIMBook.Tests
             var knot = BIKnot.ByJSON(Book, Json("ORID", "NEW", "Ingredient", "P.X.Y.9", "MatchingParameter", "Colour", "MatchingValue", "W2"));
             Assert.Equal(new[] { "Missing Ingredient in database. P.X.Y.9 should be available!", "Missing Matching Parameter in database. Colour should be available!" },
                 (List<string>)knot["Errors"]);
+            // An ingredient code of fewer than four parts names no ingredient.
+            Assert.Equal(new[] { "Missing Ingredient in database. P.A should be available!" },
+                (List<string>)BIKnot.ByJSON(Book, Json("ORID", "NEW", "Ingredient", "P.A", "MatchingParameter", "Type Code", "MatchingValue", "W3"))["Errors"]);
+            Assert.Equal("Missing Ingredient in database. P.A should be available!",
+                ((List<string>)ICKnot.ByJSON(Book, Json("ORID", "NEW", "Ingredient", "P.A", "Calculation", "Area", "DesignPhase", "-", "Discipline", "-", "ModelOption", "-"))["Errors"]).Single());
             var icKnot = ICKnot.ByJSON(Book, Json("ORID", "#99:9", "Ingredient", "P.A.B.3", "Calculation", "Volume", "DesignPhase", "Draft", "Discipline", "-", "ModelOption", "-"));
             Assert.Equal(new[] { "Missing ICKnot in database. #99:9 should be available!, recreated", "Missing calculation in database. Volume should be available!",
                 "Missing designphase in database. Draft should be available!" }, (List<string>)icKnot["Errors"]);
+
+            // A cookbook removed from the database takes no new knots.
+            Db.Delete.Vertex("BIMCookBooks").Where("Name").Equals(BookName).Run();
+            Assert.StartsWith("Cannot create edge Needs", ((List<string>)BIKnot.ByJSON(Book, Json("ORID", "NEW", "Ingredient", "P.A.B.3", "MatchingParameter", "-", "MatchingValue", "W4"))["Errors"]).Single());
         }
     }
 }

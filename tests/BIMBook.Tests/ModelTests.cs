@@ -87,6 +87,13 @@ namespace BIMBook.Tests
             Assert.Equal(1, ModelVersion.Latest(model).Minor);
             Assert.Single(Db.Select().From("ProcessedModels").ToList());
             Assert.Equal(FileGuid, ProcessedModel.UnfinishedByBook(Book).Single().FileGuid.ToString());
+
+            // A FileGuid stored in braces and upper case, with two open versions, is listed once;
+            // another book's open model is not listed.
+            for (int i = 0; i < 2; i++)
+                ProcessedModel.ByRevitModel(Book, "{" + FileGuid.ToUpper() + "}", "bim360://shed", "Shed.rvt", "RVT", Guid.NewGuid().ToString(), Monday, null, null, null);
+            ProcessedModel.ByRevitModel(OpenBook("Other Cookbook"), Guid.NewGuid().ToString(), "bim360://barn", "Barn.rvt", "RVT", Guid.NewGuid().ToString(), Monday, null, null, null);
+            Assert.Equal(new[] { "House.rvt", "Shed.rvt" }, ProcessedModel.UnfinishedByBook(OpenBook()).Select(m => m.CadFile).OrderBy(f => f));
         }
 
         [Fact]
@@ -127,8 +134,15 @@ namespace BIMBook.Tests
             Assert.Equal(new[] { $"{element.ORID.RID} has no processed parameters in database" }, (List<string>)ProcessedParameter.ByProcessedObject(element)["Errors"]);
 
             ProcessedParameter.ByRevitParam(element, Length, "2.5", "m");
+            // The stored calculation L*B finds its parameters through its edges, and gives no
+            // result for an object without a Width.
+            var area = new Calculation(Book, Db.Select().From("Calculations").ToList()[0]);
+            ProcessedObject Loaded() => new ProcessedKnot(Book, stored, false, true).ObjectGroups["All"].Objects[0];
+            Assert.Null(area.Calculate(Loaded()));
+            ProcessedParameter.ByRevitParam(element, Width, "2", "m");
             var parameters = Ok<List<ProcessedParameter>>(ProcessedParameter.ByProcessedObject(element), "ProcessedParameters");
             Assert.Equal(("Length", "2.5", "guid-Rvt Length"), (parameters[0].Name, parameters[0].Value, parameters[0].SharedGuid));
+            Assert.Equal("5", area.Calculate(Loaded()));
         }
 
         [Fact]
@@ -144,13 +158,18 @@ namespace BIMBook.Tests
             Assert.Equal(new object[] { "18", 0, "m2" }, new[] { stored["Value"], stored["Count"], stored["Units"] });
             Assert.Equal("18", (string)JObject.Parse((string)Db.Select().From("ProcessedKnots").ToList().Single()["Results"])["All"]["Value"]);
             Assert.Equal(ModelVersion.Latest(model).ORID, Db.Select().From("VersionKnots").Where("IsFullyProcessed").Equals(true).ToList().Single().ORID);
+
+            // Calculating a loaded ingredient again merges each knot's groups once.
+            var loaded = new ProcessedIngredient(Book, stored, false, false);
+            loaded.Calculate();
+            Assert.Equal("All=18", Groups(loaded.Groups));
         }
 
         [Theory]
         [InlineData("sum()", false, false, "All=18|All=5", "All=23", "23", 0)]
         [InlineData("count()", false, false, "All=18|All=5", "All=23", "23", 23)]
         [InlineData("avg()", false, false, "All=9|All=5", "All=7.666666666666667", "7.666666666666667", 3)]
-        [InlineData("countunityvalue()", false, false, "All=2 x 12|All=1 x 5", null, null, 0)]
+        [InlineData("countunityvalue()", false, false, "All=2 x 12|All=1 x 5", "All=3 x 5", "3 x 5", 3)]
         [InlineData("firstOf()", false, false, "All=6|All=5", "All=6", "6", 0)]
         [InlineData(null, false, false, "All=6|All=5", "All=6", "0", 0)]
         [InlineData("sum()", true, false, "3=18|5=5", "3=18|5=5", "23", 0)]
@@ -163,10 +182,22 @@ namespace BIMBook.Tests
 
             Assert.Equal(knots, string.Join("|", Db.Select().From("ProcessedKnots").ToList()
                 .Select(k => Groups(JObject.Parse((string)k["Results"]).Properties().Select(p => p.Value.ToObject<AggregatedGroup>())))));
-            if (groups == null) return;
             Assert.Equal(groups, Groups(Ok<List<ProcessedIngredient>>(output, "ProcessedIngredients").Single().Groups));
             ODocument stored = Db.Select().From("ProcessedIngredients").ToList().Single();
             Assert.Equal(new object[] { value, count }, new[] { stored["Value"], stored["Count"] });
+        }
+
+        [Theory]
+        [InlineData(false, "All=8.666666666666666")]
+        [InlineData(true, "3=6|5=10")]
+        public void AvgWeighsEachGroupByTheNumberOfItsObjects(bool auto, string groups)
+        {
+            Cookbook("avg()", auto);
+            SecondKnot();
+            // Areas 6 on W1, and 5 and 15 on W2: their mean is 26 / 3.
+            var output = ProcessedModel.PostProcess(Process(Monday, House[0], House[2], ("e4", "W2", "3", "5")));
+            Assert.Equal(groups, Groups(Ok<List<ProcessedIngredient>>(output, "ProcessedIngredients").Single().Groups));
+            Assert.Equal(26 / 3.0, double.Parse((string)Db.Select().From("ProcessedIngredients").ToList().Single()["Value"]), 9);
         }
 
         [Fact]
@@ -176,6 +207,9 @@ namespace BIMBook.Tests
             SecondKnot();
             // A second starting recipe whose wildcard also fits the ingredient's code A.B.
             Ok<Recipe>(Recipe.ByJSON(Book, RecipeJson("NEW", "-", "Standard", "All walls", "A.")), "Recipes");
+            // Recipes with codes longer than the ingredient's: the first starting recipe, and a child of A.B.
+            Ok<Recipe>(Recipe.ByJSON(Book, RecipeJson("NEW", "-", "Standard", "Site works", "0.10.20")), "Recipes");
+            Ok<Recipe>(Recipe.ByJSON(Book, RecipeJson("NEW", "A.B", "-", "Thick walls", "A.B.C")), "Recipes");
             ProcessedModel.PostProcess(Process(Monday, House));
             ProcessedModel model = Process(Monday.AddDays(1), ("e1", "W1", "2", "3"), ("e3", "W2", "3", "5"));
             ProcessedModel.PostProcess(model);
@@ -188,7 +222,7 @@ namespace BIMBook.Tests
                 var rows = Enumerable.Range(1, 40).Where(r => (cells[r, 3].Value as string) == "+")
                     .Select(r => string.Join(";", cells[r, 6].Value, cells[r, 7].Value, cells[r, 9].Value, cells[r, 10].Value));
                 Assert.Equal(new[] { "A.B;Concrete wall;m2;6", "A.B;Concrete wall;m2;15" }, rows);
-                Assert.Equal("Walls", cells[4, 7].Value);
+                Assert.Equal(new object[] { "Site works", "Walls" }, new[] { cells[4, 7].Value, cells[6, 7].Value });
             }
         }
     }
