@@ -90,11 +90,6 @@ namespace BIMBook
                         }
                     }
                 }
-                // Parameter mappings come from the UsesParameter edges.
-                foreach (JSONCalculationParameterDef param in new JSONCalculationDef(this).CalculationParameters ?? new List<JSONCalculationParameterDef>())
-                {
-                    AddParameter(param.ParamInFormula, param.AssociatedParam);
-                }
             }
             else
             {
@@ -225,8 +220,6 @@ namespace BIMBook
                             else errMsgs.Add(String.Format("Parameter {0} not unique by name", param.AssociatedParam));
 
                         }
-                        // Rebuilt now that its parameter edges exist.
-                        thisCalc = new Calculation(Book, thisCalc._vertex);
                         Dictionary<string, Object> output = new Dictionary<string, object>
                         {
                             {"Calculation", thisCalc },
@@ -320,6 +313,14 @@ namespace BIMBook
         [IsVisibleInDynamoLibraryAttribute(false)]
         internal string Calculate(ProcessedObject Object)
         {
+            // A stored calculation maps its parameters from its UsesParameter edges, on first use.
+            if (_parameterArgumentDictionary == null && _definedByDatabase)
+            {
+                foreach (JSONCalculationParameterDef param in new JSONCalculationDef(this).CalculationParameters ?? new List<JSONCalculationParameterDef>())
+                {
+                    AddParameter(param.ParamInFormula, param.AssociatedParam);
+                }
+            }
 
             // A one-character formula is the bare argument, so the mapped parameter's raw string
             // is returned without evaluation.

@@ -219,9 +219,10 @@ namespace BIMBook.Tests
             ORID knot = ((BIKnot)BIKnot.ByJSON(Book, Json("ORID", "NEW", "Ingredient", "P.X.Y.9", "MatchingParameter", "Type Code", "MatchingValue", "W5"))["BIKnot"]).ORID;
             Edge("NeedsWhen", knot, Ok<DesignPhase>(DesignPhase.ByJSON(Book, Json("ORID", "NEW", "Name", "Tender", "Description", "tender")), "DesignPhase").ORID);
             ICKnot icKnot = new ICKnot(Book, Db.Select().From("ICKnots").ToList()[0], null);
-            Assert.False(icKnot.FitsTrigger(new BIKnot(Book, Db.Select().From("BIKnots").Where("@rid").Equals(knot).ToList()[0], false)));
+            BIKnot Loaded() => new BIKnot(Book, Db.Select().From("BIKnots").Where("@rid").Equals(knot).ToList()[0], false);
+            Assert.False(icKnot.FitsTrigger(Loaded()));
             Edge("NeedsWhen", knot, Db.Select().From("DesignPhases").Where("Name").Equals("Design").ToList()[0].ORID);
-            Assert.True(icKnot.FitsTrigger(new BIKnot(Book, Db.Select().From("BIKnots").Where("@rid").Equals(knot).ToList()[0], false)));
+            Assert.True(icKnot.FitsTrigger(Loaded()));
         }
 
         [Fact]
