@@ -1,1050 +1,611 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Orient.Client;
-using System.Collections;
-using System.Security.AccessControl;
-using System.Security.Permissions;
-
+using Newtonsoft.Json;
+using OfficeOpenXml;
+using System.IO;
+using OfficeOpenXml.Style.XmlAccess;
+using System.Drawing;
+using System.Drawing.Imaging;
+using OfficeOpenXml.Style;
+using System.Linq;
 
 namespace BIMBook
 {
-    public class baseItem
-    {
-        
-        internal ODocument _vertex;
-        private baseItem _parent;
-        private object _owner;
-        internal baseItem Parent
-        {
-            get
-            {
-                return _parent;
-            }
-        }
-        internal ORID ORID
-        {
-            get
-            {
-                return _vertex.ORID;
-            }
-        }
-        /// <summary>
-        /// The owner is either a database or a book. In the book case the book's connection is
-        /// used, and no owner yields null.
-        /// </summary>
-        internal ODatabase Database
-        {
-            get
-            {
-                if (_owner == null) return null;
-                else if (_owner.GetType() == typeof(ODatabase)) return (ODatabase)_owner;
-                else return ((Book)_owner).Database;
-            }
-        }
-        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
-        internal baseItem(ODatabase Owner)
-        {
-            _owner = Owner;
-            _vertex = null;
-        }
-        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
-        internal baseItem(Book Owner)
-        {
-            _owner = Owner;
-            _vertex = null;
-        }
-        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
-        internal baseItem(Book Owner, ODocument Vertex)
-        {
-            _owner = Owner;
-            _vertex = Vertex;
-        }
-        internal void SetParent(baseItem parent)
-        {
-            _parent = parent;
-        }
-        /// <summary>
-        /// This is null when the item is owned directly by a database.
-        /// </summary>
-        public Book Owner
-        {
-            get
-            {
-                if (_owner.GetType() == typeof(Book)) return (Book)_owner;
-                else return null;
-            }
-        }
-        public string Name
-        {
-            get
-            {
-                return _vertex["Name"].ToString();
-            }
-        }
-        public string Description
-        {
-            get
-            {
-                return _vertex["Description"].ToString();
-            }
-        }
+	public class Book : baseItem
+	{
+		private RevitParameter _recipeParameter;
+		private string _host;
+		private int _port;
 
-        internal void Update(JSONbaseItemDef Definition)
-        {
-            if (_owner != null)
-            {
-                this.Database.Update(this.ORID)
-                 .Set("Name", Definition.Name)
-                 .Set("Description", Definition.Description)
-                .Run();
-            }
-        }
-    }
+		public RevitParameter DefaultRecipeParameter
+		{
+			get
+			{
+				return _recipeParameter;
+			}
+		}
 
-    /// <summary>
-    /// Contains the concept of an aggregate function. 
-    /// </summary>
-    /// <remarks>
-    ///  An aggregation can have a formula e.g "sum()" or "count()" etc. which many be used to aggregate values on the obtained groups.
-    /// </remarks>
-    public class AggregateFunction
-    {
-        /// <summary>
-        /// Parent infrastructure cost book. from which reposititories are relayed.
-        /// </summary>
-        private Book _parent;
-        private ODocument _vertex;
-        private bool _definedByVertex;
-        private JSONAggregateFunctionDef _definition;
+		internal Book(ODatabase Owner, string BookName, string Host, int Port) : base(Owner)
+		{
+			_host = Host;
+			_port = Port;
+			// check if the requested cookbook exists
+			try
+			{
+				// Only the first cookbook with a matching Name is used; if none exists, indexing
+				// the empty list throws and the outer catch leaves _vertex null.
+				var books = Owner.Select().From("BIMCookBooks").Where("Name").Equals(BookName).ToList();
+				_vertex = books[0];
+				try
+				{
+					// The default recipe parameter is optional: any failure while reading it is
+					// swallowed so the book still opens, and DefaultRecipeParameter stays null.
+					var parameters = Owner.Select("EXPAND(in)").From("DefaultRecipeParameter").Where("out").Equals(ORID).ToList();
+					if (parameters.Count > 0)
+					{
+						// A parameter is only taken as the default when it is linked to at least
+						// one model parameter through UsesModelParameter.
+						var sharedGuids = Owner.Select("EXPAND(in)").From("UsesModelParameter").Where("out").Equals(parameters[0].ORID).ToList();
+						if (sharedGuids.Count > 0)
+							_recipeParameter = RevitParameter.ByParameterDoc(this, parameters[0]);
+					}
+				}
+				catch (Exception) { }
+			}
+			catch (Exception)
+			{
+				_vertex = null;
+			}
+		}
 
-        /// <summary>
-        /// A function is defined either by a stored vertex or by deserialized JSON, and every
-        /// getter reads from whichever source was used.
-        /// </summary>
-        internal string ORID
-        {
-            get
-            {
-                if (_definedByVertex) return (string)_vertex.ORID.RID;
-                else return _definition.ORID;
-            }
-        }
-        internal string GroupFormula
-        {
-            get
-            {
-                if (_definedByVertex) return _vertex["Formula"].ToString();
-                else return _definition.Formula;
-            }
-        }
-        internal string Name
-        {
-            get
-            {
-                if (_definedByVertex) return _vertex["Name"].ToString();
-                else return _definition.Name;
-            }
-        }
-        internal string Description
-        {
-            get
-            {
-                if (_definedByVertex) return _vertex["Description"].ToString();
-                else return _definition.Description;
-            }
-        }
-        internal AggregateFunction(Book Book, ODocument AggregateFunctionDoc)
-        {
-            _parent = Book;
-            _vertex = AggregateFunctionDoc;
-            _definedByVertex = true;
-        }
-        /// <summary>
-        /// A function built from JSON keeps no reference to the book.
-        /// </summary>
-        internal AggregateFunction(Book Book, string JsonDefinition)
-        {
-            _definition = Newtonsoft.Json.JsonConvert.DeserializeObject<JSONAggregateFunctionDef>(JsonDefinition);
-            _definedByVertex = false;
-        }
-        internal string ToJson()
-        {
-            // A vertex-based function is snapshotted into a definition at each call, so the JSON
-            // reflects the current vertex fields.
-            if (_definedByVertex) _definition = new JSONAggregateFunctionDef(this);
-            return Newtonsoft.Json.JsonConvert.SerializeObject(_definition);
-        }
-    }
-    internal class AggregatedGroup
-    {
-        [Newtonsoft.Json.JsonProperty("AggregateValue")]
-        private string _aggregateValue;
-        [Newtonsoft.Json.JsonProperty("Value")]
-        private string _value;
-        [Newtonsoft.Json.JsonProperty("Count")]
-        private int _count;
-        [Newtonsoft.Json.JsonProperty("Unit")]
-        private string _units;
-        [Newtonsoft.Json.JsonIgnore]
-        private List<ProcessedObject> _objects;
+		public static Book ByName(string BookName, string Host, int Port, string User, string Passwd)
+		{
+			var db = new ODatabase(Host, Port, "BIMBook", ODatabaseType.Graph, User, Passwd);
+			var book = new Book(db, BookName, Host, Port);
+			// A null vertex means the cookbook lookup failed; the connection is disposed before
+			// throwing so no socket stays open.
+			if (book._vertex == null || book.ORID == null)
+			{
+				db.Dispose();
+				book = null;
+				throw new System.InvalidOperationException("No connection with database!");
+			}
+			return book;
+		}
 
-        
-        [Newtonsoft.Json.JsonIgnore]
-        public List<ProcessedObject> Objects
-        {
-            get
-            {
-                return _objects;
-            }
-           
-        }
-        [Newtonsoft.Json.JsonIgnore]
-        internal string Value
-        {
-            get
-            {
-                return _value;
-            }
-          
-        }
-        [Newtonsoft.Json.JsonIgnore]
-        internal int Count
-        {
-            get
-            {
-                return _count;
-            }
-            
-        }
-        [Newtonsoft.Json.JsonIgnore]
-        internal string Units
-        {
-            get
-            {
-                return _units;
-            }
-         
-        }
-        [Newtonsoft.Json.JsonIgnore]
-        internal string AggregateValue
-        {
-            get
-            {
-                return _aggregateValue;
-            }
-           
-        }
-        internal void SetValue(string Value)
-        {
-            _value = Value;
-        }
-        internal void AddObject(ProcessedObject Object)
-        {
-            _objects.Add(Object);
-        }
-        internal void AddRange(AggregatedGroup Group)
-        {
-            _objects.AddRange(Group._objects);
-        }
-        /// <summary>
-        /// The parameterless constructor leaves _objects null. This covers groups deserialized from
-        /// stored results, whose object list is JSON-ignored.
-        /// </summary>
-        internal AggregatedGroup()
-        {
+		public static Book BySELLEVEL()
+		{
+			return ByName("SELLEVEL Cookbook", "cookbook-server.example", 2424, "bookuser", "<password>");
+		}
 
-        }
-        /// <summary>
-        /// A new group starts with value "0" and count 0. So the null checks in Add and Calculate
-        /// only apply to groups created by the copy constructor or by deserialization.
-        /// </summary>
-        internal AggregatedGroup(string AggregateOnValue)
-        {
-            _objects = new List<ProcessedObject>();
-            _aggregateValue = AggregateOnValue;
-            _count = 0;
-            _value = "0";
-            _units = "";
-        }
-        /// <summary>
-        /// Makes a shallow copy: the object list is new, but it holds the same ProcessedObject
-        /// instances.
-        /// </summary>
-        internal AggregatedGroup(AggregatedGroup toCopy)
-        {
-            if (toCopy.Objects != null)
-            {
-                _objects = new List<ProcessedObject>();
-                _objects.AddRange(toCopy.Objects);
-            }
-            _aggregateValue = toCopy._aggregateValue;
-            _count = toCopy.Count;
-            _value = toCopy.Value;
-            _units = toCopy.Units;
+		public static void ExportTemplateToExcel(Book Book, string ExportPath)
+		{
+			if (Book != null)
+			{
+				using (ExcelPackage package = new ExcelPackage())
+				{
+					// Every sheet links its ORID cell to the record's edit page in the web studio
+					// on port 2480, independent of the binary port passed in.
+					string url = "http://" + Book._host + ":2480/studio/index.html#/database/" + Book.Name + "/browse/edit/";
+					string traversal;
+					#region create cell styles for excel
+					ExcelNamedStyleXml table_headers = package.Workbook.Styles.CreateNamedStyle("Headers");
+					table_headers.Style.Font.Color.SetColor(Color.White);
+					table_headers.Style.Fill.PatternType = ExcelFillStyle.Solid;
+					table_headers.Style.Fill.BackgroundColor.SetColor(Color.Black);
 
-        }
-        /// <summary>
-        /// Merges another group with the same key into this one. Objects are concatenated, and the
-        /// value is combined according to the formula. Units always take the merged group's units.
-        /// </summary>
-        internal void Add(AggregatedGroup toAdd, AggregateFunction function)
-        {
-            _units = toAdd.Units;
-            if(toAdd.Objects != null)
-            {
-                _objects.AddRange(toAdd.Objects);
-            }
-            
-            if (function != null && function.GroupFormula != "")
-            {
-                switch (function.GroupFormula)
-                {
-                    // Values are stored as strings and re-parsed with the current culture on each
-                    // merge. Merging "2.5" into "1.5" gives "4".
-                    case "sum()":
-                        if (_value == null) _value = toAdd.Value;
-                        else _value = (double.Parse(_value) + double.Parse(toAdd.Value)).ToString();
-                        break;
-                    // Counts add. A group with count 3 merged with one of count 2 gives a count of
-                    // 5, and the value becomes "5".
-                    case "count()":
-                        _count = _count + toAdd.Count;
-                        _value = _count.ToString();
-                        break;
-                    case "avg()":
-                        if (_value == null)
-                        {
-                            _value = toAdd.Value;
-                            _count = toAdd.Count;
-                        }
-                        else
-                        {
-                            double x = double.Parse(_value) * _count;
-                            _count = _count + toAdd.Count;
-                            x = (x + double.Parse(toAdd.Value) * toAdd.Count) / _count;
-                            _value = x.ToString();
-                        }
-                        break;
-                    // The counts add, and the unity value is the added group's: "2 x 12" merged
-                    // with "1 x 5" gives "3 x 5".
-                    case "countunityvalue()":
-                        _count = _count + toAdd.Count;
-                        _value = _count.ToString() + " x " + toAdd.Value.Split(new[] { " x " }, StringSplitOptions.None).Last();
-                        break;
-                    // firstOf() keeps the value already held and only fills it when it is null.
-                    case "firstOf()":
-                        if (_value == null) _value = toAdd.Value;
-                        break;
-                    default:
+					table_headers = package.Workbook.Styles.CreateNamedStyle("Recipes");
+					table_headers.Style.Font.Color.SetColor(Color.Black);
+					table_headers.Style.Fill.PatternType = ExcelFillStyle.Solid;
+					table_headers.Style.Fill.BackgroundColor.SetColor(Color.FromArgb(217, 225, 242));
+					#endregion
 
-                        break;
-                }
-            }
-            else
-            {
-                // With no function or no formula, the first non-null value and the first non-zero
-                // count are kept.
-                if (_value == null) _value = toAdd.Value;
-                if(_count==0)_count = toAdd.Count;
-                _units = toAdd.Units;
-            }
-            
+					#region sheet for Parameter Table
+					// sheetCounter walks the package's worksheets: a new sheet is added only when
+					// every existing sheet is already used, otherwise the existing one is reused
+					// and renamed. In a fresh package this always adds, and the sheets end up in
+					// the fixed order Parameters, Calculations, AggregateDefinitions,
+					// AggregateFunctions, Ingredients, ICKnots, BIKnots, Recipes.
+					int sheetCounter = 0;
+					ExcelWorksheet workSheet;
+					if (sheetCounter == package.Workbook.Worksheets.Count)
+						workSheet = package.Workbook.Worksheets.Add("Parameters");
+					else
+						workSheet = package.Workbook.Worksheets[sheetCounter];
+					sheetCounter++;
+					workSheet.Name = "Parameters";
 
-        }
-        internal void Calculate(AggregateFunction AggregateFunction, Calculation Calculation)
-        {
-            if(AggregateFunction == null)
-            {
-                _value = Calculation.Calculate(_objects[0]);
-            }
-            else if (AggregateFunction.GroupFormula == "" || AggregateFunction.GroupFormula == "firstOf()") 
-            {
-                _value = Calculation.Calculate(_objects[0]);
-            }
-            else
-            {
-                if (_objects == null) return;
-                _units = Calculation.Units;
-                foreach (ProcessedObject processedObject in _objects)
-                {
-                    string Tmp = Calculation.Calculate(processedObject);
-                    // A null calculation result is skipped, so it affects neither the value nor
-                    // the count.
-                    if (Tmp != null)
-                    {
-                        switch (AggregateFunction.GroupFormula)
-                        {
-                            case "sum()":
-                                if (_value == null) _value = Tmp;
-                                else _value = (double.Parse(_value) + double.Parse(Tmp)).ToString();
-                                break;
-                            case "count()":
-                                // For count() each object's calculation result must parse as an
-                                // integer, and the results are summed. Two objects returning "1"
-                                // and "3" give a count of 4.
-                                _count += int.Parse(Tmp);
-                                _value = _count.ToString();
-                                break;
-                            // This keeps a running mean. For results 2 then 4: after the first,
-                            // value is 2 with count 1. For the second, x = 2*1 = 2, count becomes
-                            // 2, and the value is (2+4)/2 = 3.
-                            case "avg()":
-                                if (_value == null)
-                                {
-                                    _value = Tmp;
-                                    _count = 1;
-                                }
-                                else
-                                {
-                                    double x = double.Parse(_value) * _count;
-                                    _count = _count + 1;
-                                    x = (x + double.Parse(Tmp)) / Count;
-                                    _value = x.ToString();
-                                }
-                                break;
-                            // The text becomes "<count> x <last result>". For example, three
-                            // objects whose last result is "1.2" give "3 x 1.2".
-                            case "countunityvalue()":
-                                _count = _count + 1;
-                                _value = _count.ToString() + " x " + Tmp;
-                                break;
-                            default:
+					List<ODocument> result = Book.Database.Query(new OTraverse().Out("UsesModelParameter").From("Parameters").ToString());
+					int row = 1;
+					workSheet.Cells[row, 1].Value = "Param ORID";
+					workSheet.Cells[row, 2].Value = "Param Name dB";
+					workSheet.Cells[row, 3].Value = "Param Description";
+					workSheet.Cells[row, 4].Value = "Param Units";
+					workSheet.Cells[row, 5].Value = "ORID";
+					workSheet.Cells[row, 6].Value = "Param Name in Revit";
+					workSheet.Cells[row, 7].Value = "Param Shared Guid";
+					workSheet.Cells[row, 8].Value = "Delete";
+					int maxCol = 8;
+					workSheet.Cells[row, 1, row, maxCol].StyleName = "Headers";
 
-                                break;
-                        }
-                    }
+					foreach (ODocument param in result)
+					{
+						// RID text starts with '#'; dropping it gives the form the studio browse
+						// link expects, e.g. "#12:3" becomes "12:3" appended to the url.
+						string orid = param.ORID.RID.Remove(0, 1);
+						// The traversal returns each Parameters vertex followed by the
+						// RevitParameters it uses, so a RevitParameters record fills columns 5 to
+						// 7 of the row opened by the preceding Parameters record rather than
+						// starting a new row.
+						if (param.OClassName == "Parameters")
+						{
+							row++;
+							workSheet.Cells[row, 1].Hyperlink = new ExcelHyperLink(url + orid) { Display = param.ORID.RID };
 
+							workSheet.Cells[row, 2].Value = param.Fields["Name"].ToString();
+							workSheet.Cells[row, 3].Value = param.Fields["Description"].ToString();
+							workSheet.Cells[row, 4].Value = param.Fields["Units"].ToString();
+						}
+						else if (param.OClassName == "RevitParameters")
+						{
+							workSheet.Cells[row, 5].Hyperlink = new ExcelHyperLink(url + orid) { Display = param.ORID.RID };
+							workSheet.Cells[row, 5].Value = param.ORID;
 
-                }
-            }
-            
-        }
-    }
-    internal class JSONAggregateFunctionDef
-    {
-        [Newtonsoft.Json.JsonProperty("ORID")]
-        internal string ORID;
-        [Newtonsoft.Json.JsonProperty("Name")]
-        internal string Name;
-        [Newtonsoft.Json.JsonProperty("Description")]
-        internal string Description;
-        [Newtonsoft.Json.JsonProperty("Formula")]
-        internal string Formula;
+							workSheet.Cells[row, 6].Value = param.Fields["Name"].ToString();
+							workSheet.Cells[row, 7].Value = param.Fields["SharedGuid"].ToString();
+						}
+						// Runs for both classes, so the Delete flag is written again on the same
+						// row when a RevitParameters record follows its parameter.
+						workSheet.Cells[row, 8].Value = false;
+					}
+					// Dimension covers the used range; it is never empty here because the header
+					// row is always written.
+					workSheet.Cells[workSheet.Dimension.Address].AutoFitColumns();
+					#endregion
 
-        internal JSONAggregateFunctionDef()
-        {
+					#region sheet for Calculations Table
+					if (sheetCounter == package.Workbook.Worksheets.Count)
+						workSheet = package.Workbook.Worksheets.Add("Calculations");
+					else
+						workSheet = package.Workbook.Worksheets[sheetCounter];
+					sheetCounter++;
+					workSheet.Name = "Calculations";
 
-        }
-        internal JSONAggregateFunctionDef(AggregateFunction Vertex)
-        {
-            ORID = Vertex.ORID;
-            Name = Vertex.Name;
-            Description = Vertex.Description;
-            Formula = Vertex.GroupFormula;
-        }
-    }
-    /// <summary>
-    /// This class wraps one processed ingredient of a model version.
-    /// It aggregates the object groups of its processed knots.
-    /// </summary>
-    [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
-    public class ProcessedIngredient
-    {
-        private Book _owner;
-        private ODocument _vertex;
-        private List<ProcessedKnot> _knots;
-        private Dictionary<string, AggregatedGroup> _groups;
-        private AggregateFunction _aggFunction;
+					result = Book.Database.Select().From("Calculations").ToList();
+					row = 1;
+					workSheet.Cells[row, 1].Value = "ORID";
+					workSheet.Cells[row, 2].Value = "Name";
+					workSheet.Cells[row, 3].Value = "Description";
+					workSheet.Cells[row, 4].Value = "Units";
+					workSheet.Cells[row, 5].Value = "Formula";
+					workSheet.Cells[row, 6].Value = "Parameters";
+					workSheet.Cells[row, 7].Value = "Constants";
+					workSheet.Cells[row, 8].Value = "CalculationParameters";
+					workSheet.Cells[row, 9].Value = "Delete";
+					maxCol = 9;
+					workSheet.Cells[row, 1, row, maxCol].StyleName = "Headers";
 
+					foreach (ODocument calculation in result)
+					{
+						row++;
+						JSONCalculationParameterListDef ListParam = new JSONCalculationParameterListDef();
+						string orid = calculation.ORID.RID.Remove(0, 1);
+						workSheet.Cells[row, 1].Hyperlink = new ExcelHyperLink(url + orid) { Display = calculation.ORID.RID };
 
-        internal ORID ORID
-        {
-            get
-            {
-                return _vertex.ORID;
-            }
-        }
-        internal string IndexedRecipeCode
-        {
-            get
-            {
-                return _vertex["Key"].ToString();
-            }
-        }
-        internal string RecipeCode
-        {
-            get
-            {
-                return _vertex["RecipeCode"].ToString();
-            }
-        }
-        internal string Name
-        {
-            get
-            {
-                return _vertex["Name"].ToString();
-            }
-        }
+						workSheet.Cells[row, 2].Value = calculation.Fields["Name"].ToString();
+						workSheet.Cells[row, 3].Value = calculation.Fields["Description"].ToString();
+						workSheet.Cells[row, 4].Value = calculation.Fields["Units"].ToString();
+						workSheet.Cells[row, 5].Value = calculation.Fields["Formula"].ToString();
+						workSheet.Cells[row, 6].Value = calculation.Fields["Parameters"].ToString();
+						workSheet.Cells[row, 7].Value = calculation.Fields["Constants"].ToString();
 
-        internal string Remarks
-        {
-            get
-            {
-                return _vertex["Remarks"].ToString();
-            }
-        }
-        internal string Value
-        {
-            get
-            {
-                return _vertex["Value"].ToString();
-            }
-        }
-        internal string Units
-        {
-            get
-            {
-                return _vertex["Units"].ToString();
-            }
-        }
+						workSheet.Cells[row, 9].Value = false;
 
-        internal List<AggregatedGroup> Groups
-        {
-            get
-            {
-                return _groups.Values.ToList();
-            }
-        }
+						//Access "Calculationsparameter" vertex from calculation object
+						int q = 0;
+						ODocument calcParam = null;
+						ODocument param = null;
+						// First collect the UsesParameter edges of this calculation, then follow
+						// each edge to its Parameters vertex, so every pair carries both the
+						// edge's data and the parameter it points to.
+						traversal = new OTraverse(calculation.ORID).OutE("UsesParameter").WhereClass("UsesParameter").ToString();
+						var result2 = Book.Database.Query(traversal);
+						while (q < result2.Count)
+						{
+							calcParam = result2[q];
+							traversal = new OTraverse(calcParam.ORID).Out("UsesParameter").WhereClass("Parameters").ToString();
+							// This reuses result, but the foreach above already holds the
+							// enumerator of the original list, so the outer loop keeps iterating
+							// the Calculations it started with.
+							result = Book.Database.Query(traversal);
+							// An edge whose traversal reaches no Parameters vertex is skipped and
+							// adds nothing to the list.
+							if (result.Count > 0)
+							{
+								param = result[0];
+								ListParam.CalculationParameters.Add(new JSONCalculationParameterDef(param, calcParam));
+								param = null;
+								calcParam = null;
+							}
+							q++;
+						}
 
-        internal ProcessedIngredient(Book Book)
-        {
-            _owner = Book;
-            _vertex = null;
-        }
-        internal ProcessedIngredient(ModelVersion version, Ingredient baseIngredient)
-        {
-            _owner = baseIngredient.Owner;
-            String Uni = "Unknown";
+						var temp = JsonConvert.SerializeObject(ListParam);
 
+						// Serialized form starts with this property name; cutting it and the
+						// closing brace leaves just the JSON array, e.g.
+						// {"CalculationParameters":[...]} becomes [...].
+						var CalcParamListName = "{\"CalculationParameters\":";
+						if (temp.Contains(CalcParamListName))
+						{
+							temp = temp.Substring(CalcParamListName.Length, temp.Length - CalcParamListName.Length - 1);
+						}
 
-            if (_owner != null)
-            {
-                string AggFunction = "empty";
-                _aggFunction = baseIngredient.AggregateFunction;
-                if (_aggFunction != null) AggFunction = _aggFunction.ToJson();
+						workSheet.Cells[row, 8].Value = temp;
+						// Column 8 is overwritten here with the full object serialization, so the
+						// trimmed array above does not reach the sheet.
+						workSheet.Cells[row, 8].Value = JsonConvert.SerializeObject(ListParam);
+					}
+					workSheet.Cells[workSheet.Dimension.Address].AutoFitColumns();
+					#endregion
 
-                // The field name "AggregateFuntion" must stay spelt exactly like this, because the
-                // vertex constructor reads the same key.
-                _vertex = _owner.Database.Create.Vertex("ProcessedIngredients")
-                    .Set("Name", baseIngredient.Name)
-                    .Set("Description", baseIngredient.Description)
-                    .Set("Remarks", baseIngredient.Remarks)
-                    .Set("RecipeCode", baseIngredient.RecipeCode)
-                    .Set("Key", baseIngredient.IndexedRecipeCode)
-                    .Set("Units", Uni)
-                    .Set("AggregateFuntion", AggFunction)
-                    .Set("Count", 0)
-                    .Set("Value", "0")
-                    .Set("Version", version.ORID)
-                .Run();
-            }
-        }
-        /// <summary>
-        /// A lightweight load reads only the vertex and skips the knots, so _knots stays null and
-        /// Aggregate/Calculate cannot be used on this instance.
-        /// </summary>
-        internal ProcessedIngredient(Book Book, ODocument Vertex, bool LightWeightCreation, bool Recreate)
-        {
-            _owner = Book;
-            _vertex = Vertex;
-            // The stored function is rebuilt from its JSON text unless the field is missing or
-            // holds "empty".
-            if (_vertex["AggregateFuntion"] != null)
-            {
-                if(_vertex["AggregateFuntion"].ToString()!="empty")
-                {
-                    _aggFunction = new AggregateFunction(Book, _vertex["AggregateFuntion"].ToString());
-                }
-            }
-            
+					#region sheet for AggregateDefinitions Table
+					if (sheetCounter == package.Workbook.Worksheets.Count)
+						workSheet = package.Workbook.Worksheets.Add("AggregateDefinitions");
+					else
+						workSheet = package.Workbook.Worksheets[sheetCounter];
+					sheetCounter++;
+					workSheet.Name = "AggregateDefinitions";
 
-            if (!LightWeightCreation)
-            {
-                if (_knots == null) _knots = new List<ProcessedKnot>();
-                string traverse = new OTraverse().In("AssociatedIngredient").From(Vertex.ORID).WhereClass("ProcessedKnots").ToString();
-                var knotVertices = Book.Database.Query(traverse);
-                if (knotVertices.Count > 0)
-                {
-                    foreach (ODocument vertex in knotVertices)
-                    {
-                        ProcessedKnot processedKnot = new ProcessedKnot(Book, vertex, true, Recreate);
-                        _knots.Add(processedKnot);
+					result = Book.Database.Select().From("AggregateDefinitions").ToList();
+					row = 1;
+					workSheet.Cells[row, 1].Value = "ORID";
+					workSheet.Cells[row, 2].Value = "Name";
+					workSheet.Cells[row, 3].Value = "Description";
+					workSheet.Cells[row, 4].Value = "Parameter";
+					workSheet.Cells[row, 5].Value = "Delete";
+					maxCol = 5;
+					workSheet.Cells[row, 1, row, maxCol].StyleName = "Headers";
+					foreach (ODocument ad in result)
+					{
+						row++;
+						string orid = ad.ORID.RID.Remove(0, 1);
+						workSheet.Cells[row, 1].Hyperlink = new ExcelHyperLink(url + orid) { Display = ad.ORID.RID };
 
-                        
-                    }
-                }
-                Aggregate();
-            }
-        }
+						workSheet.Cells[row, 2].Value = ad.Fields["Name"].ToString();
+						workSheet.Cells[row, 3].Value = ad.Fields["Description"].ToString();
+						// Optional fields are written as "-" when missing or null so the column
+						// never holds an empty cell.
+						if (ad.HasField("Parameter") && ad.Fields["Parameter"] != null)
+							workSheet.Cells[row, 4].Value = ad.Fields["Parameter"].ToString();
+						else
+							workSheet.Cells[row, 4].Value = "-";
+						workSheet.Cells[row, 5].Value = false;
+					}
+					workSheet.Cells[workSheet.Dimension.Address].AutoFitColumns();
+					#endregion
 
-        internal void AddKnot(ProcessedKnot knot)
-        {
-            if (_knots == null) _knots = new List<ProcessedKnot>();
-            _knots.Add(knot);
-        }
-        /// <summary>
-        /// Requires _knots to be set by a full load or by AddKnot. _groups is rebuilt from the
-        /// knots on every run, so running Aggregate again gives the same groups.
-        /// </summary>
-        internal void Aggregate()
-        {
-            _groups = new Dictionary<string, AggregatedGroup>();
-            foreach (ProcessedKnot processedKnot in _knots)
-            {
-                foreach (KeyValuePair<string, AggregatedGroup> pair in processedKnot.ObjectGroups)
-                {
-                    
-                   
-                    // The first knot to produce a key contributes a copy of its group, so merging
-                    // later knots' groups into it never changes the knot's own group.
-                    if (!_groups.ContainsKey(pair.Key))
-                    {
-                        // Add information to a group
-                        AggregatedGroup aggregatedGroup = new AggregatedGroup(pair.Value);
- 
-                        _groups.Add(pair.Key, aggregatedGroup); 
-                    }
-                    else
-                    {
-                        _groups[pair.Key].Add(pair.Value, _aggFunction);
-                    }
-                }
-            }
-        }
+					#region sheet for AggregateFunctions Table
+					result = Book.Database.Select().From("AggregateFunctions").ToList();
 
-        internal void Calculate()
-        {
-            // Calculate always aggregates first, so the ingredient totals build on the merged
-            // per-key groups.
-            Aggregate(); // Run aggregate: if aggfunction is empty aggregate would be called.
-            if (_aggFunction != null)
-            {
-                if (_aggFunction.GroupFormula != "")
-                {
-                    if (_groups != null && _groups.Count > 0)
-                    {
-                        // firstOf() copies value, count and units from the first group in the
-                        // dictionary's enumeration order.
-                        if (_aggFunction.GroupFormula == "firstOf()")
-                        {
-                            _vertex["Value"] = _groups.Values.ToList()[0].Value;
-                            _vertex["Count"] = _groups.Values.ToList()[0].Count;
-                            _vertex["Units"] = _groups.Values.ToList()[0].Units;
-                        }
-                        else
-                        {
-                            _vertex["Units"] = _groups.Values.ToList()[0].Units;
-                            // Accumulation starts from the stored Value and Count. count() and
-                            // countunityvalue() therefore add to what is already on the vertex,
-                            // while sum() and avg() reset on the first group.
-                            string newvalue = (string)_vertex["Value"];
-                            int count = (int)_vertex["Count"];
+					if (sheetCounter == package.Workbook.Worksheets.Count)
+						workSheet = package.Workbook.Worksheets.Add("AggregateFunctions");
+					else
+						workSheet = package.Workbook.Worksheets[sheetCounter];
+					sheetCounter++;
+					workSheet.Name = "AggregateFunctions";
 
-                            bool first = true;
-                            foreach (KeyValuePair<string, AggregatedGroup> pair in _groups)
-                            {
-                                switch (_aggFunction.GroupFormula)
-                                {
-                                    case "sum()":
-                                        if (first) newvalue = pair.Value.Value;
-                                        else newvalue = (double.Parse(newvalue) + double.Parse(pair.Value.Value)).ToString();
-                                        break;
-                                    case "count()":
-                                        count = count + pair.Value.Count;
-                                        newvalue = count.ToString();
-                                        break;
-                                    case "avg()":
-                                        if (first)
-                                        {
-                                            newvalue = pair.Value.Value;
-                                            count = pair.Value.Count;
-                                        }
-                                        else
-                                        {
-                                            double x = double.Parse(newvalue) * count;
-                                            count = count + pair.Value.Count;
-                                            x = (x + double.Parse(pair.Value.Value) * pair.Value.Count) / count;
-                                            newvalue = x.ToString();
-                                        }
-                                        break;
-                                    case "countunityvalue()":
-                                        count = count + pair.Value.Count;
-                                        newvalue = count.ToString() + " x " + pair.Value.Value.Split(new[] { " x " }, StringSplitOptions.None).Last();
-                                        break;
-                                    default:
-                                        break;
-                                }
-                                first = false;
-                            }
-                            // Results change only the in-memory vertex. UpdateCalculationResults
-                            // writes them to the database.
-                            _vertex["Value"] = newvalue;
-                            _vertex["Count"] = count;
-                        }
-                    }
-                }
-                
-            }
-        }
-        internal void UpdateCalculationResults()
-        {
-            if (_owner != null)
-            {
-                string AggFunction = "Unknown";
-                if (_aggFunction != null) AggFunction = _aggFunction.ToJson();
+					row = 1;
+					workSheet.Cells[row, 1].Value = "ORID";
+					workSheet.Cells[row, 2].Value = "Name";
+					workSheet.Cells[row, 3].Value = "Description";
+					workSheet.Cells[row, 4].Value = "Formula";
+					workSheet.Cells[row, 5].Value = "Delete";
+					maxCol = 5;
+					workSheet.Cells[row, 1, row, maxCol].StyleName = "Headers";
+					foreach (ODocument af in result)
+					{
+						row++;
+						string orid = af.ORID.RID.Remove(0, 1);
+						workSheet.Cells[row, 1].Hyperlink = new ExcelHyperLink(url + orid) { Display = af.ORID.RID };
 
-                // The aggregate function is written under "Formula", while the create path writes
-                // it under "AggregateFuntion".
-                _owner.Database.Update(_vertex.ORID)
-                    .Set("Count", _vertex["Count"])
-                    .Set("Value", _vertex["Value"])
-                    .Set("Units", _vertex["Units"])
-                    .Set("Formula", AggFunction)
-                    .Run();
-            }
+						workSheet.Cells[row, 2].Value = af.Fields["Name"].ToString();
+						workSheet.Cells[row, 3].Value = af.Fields["Description"].ToString();
+						workSheet.Cells[row, 4].Value = af.Fields["Formula"].ToString();
+						workSheet.Cells[row, 5].Value = false;
+					}
+					workSheet.Cells[workSheet.Dimension.Address].AutoFitColumns();
+					#endregion
 
-        }
-        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
-        public static ProcessedIngredient ByVersionAndIngredient(ModelVersion version, Ingredient ingredient)
-        {
+					#region sheet for Ingredients Table
+					if (sheetCounter == package.Workbook.Worksheets.Count)
+						workSheet = package.Workbook.Worksheets.Add("Ingredients");
+					else
+						workSheet = package.Workbook.Worksheets[sheetCounter];
+					sheetCounter++;
+					workSheet.Name = "Ingredients";
 
-            // An ingredient result is unique per model version and indexed recipe code. An
-            // existing vertex is reused lightweight, and a new one is created only when none is
-            // found.
-            var ingresults = version.Owner.Database.Select()
-               .From("ProcessedIngredients")
-               .Where("Version")
-               .Equals(version.ORID)
-               .And("Key")
-               .Equals(ingredient.IndexedRecipeCode)
-               .ToList();
+					// Only ingredients reachable from this book through Needs and NeedsWhat edges
+					// are exported, unlike the class-wide selects used for the earlier sheets.
+					traversal = new OTraverse(Book.ORID).Out("Needs", "NeedsWhat").WhereClass("Ingredients").ToString();
+					result = Book.Database.Query(traversal);
+					row = 1;
+					workSheet.Cells[row, 1].Value = "ORID";
+					workSheet.Cells[row, 2].Value = "Prefix";
+					workSheet.Cells[row, 3].Value = "RecipeCode";
+					workSheet.Cells[row, 4].Value = "Index";
+					workSheet.Cells[row, 5].Value = "Name";
+					workSheet.Cells[row, 6].Value = "Description";
+					workSheet.Cells[row, 7].Value = "Remarks";
+					workSheet.Cells[row, 8].Value = "IsAction";
+					workSheet.Cells[row, 9].Value = "AggregateFunction";
+					workSheet.Cells[row, 10].Value = "AggregateDefinition";
+					workSheet.Cells[row, 11].Value = "Delete";
+					workSheet.Cells[row, 12].Value = "TotalCode";
+					// maxCol is one past the last header, so the header style also covers the
+					// empty column 13.
+					maxCol = 13;
+					workSheet.Cells[row, 1, row, maxCol].StyleName = "Headers";
+					foreach (ODocument ingObj in result)
+					{
+						Ingredient ing = new Ingredient(Book, ingObj, false);
+						row++;
+						string orid = ingObj.ORID.RID.Remove(0, 1);
+						workSheet.Cells[row, 1].Hyperlink = new ExcelHyperLink(url + orid) { Display = ingObj.ORID.RID };
 
-            if (ingresults.Count > 0) return new ProcessedIngredient(version.Owner, ingresults[0],true,true);
-            else
-            {
-                ProcessedIngredient newIngredient = new ProcessedIngredient(version, ingredient);
-                return newIngredient;
-            }
-        }
-    }
-    [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
-    public class ProcessedKnot
-    {
-        [Newtonsoft.Json.JsonIgnore]
-        private Book _owner;
-        [Newtonsoft.Json.JsonIgnore]
-        private ODocument _vertex;
-        [Newtonsoft.Json.JsonIgnore]
-        private BIKnot _knot;
-        [Newtonsoft.Json.JsonIgnore]
-        private Dictionary<string, AggregatedGroup> _ObjectGroups;
-        [Newtonsoft.Json.JsonIgnore]
-        private ProcessedIngredient _processedIngredient;
-        [Newtonsoft.Json.JsonIgnore]
-        private Calculation _calculation;
+						workSheet.Cells[row, 2].Value = ingObj.Fields["RecipeCodePrefix"].ToString();
+						workSheet.Cells[row, 3].Value = ingObj.Fields["RecipeCode"].ToString();
+						workSheet.Cells[row, 4].Value = ingObj.Fields["RecipeCodeIndex"].ToString();
+						workSheet.Cells[row, 5].Value = ingObj.Fields["Name"].ToString();
+						workSheet.Cells[row, 6].Value = ingObj.Fields["Description"].ToString();
+						if (ingObj.HasField("Remarks") && ingObj.Fields["Remarks"] != null)
+							workSheet.Cells[row, 7].Value = ingObj.Fields["Remarks"].ToString();
+						else
+							workSheet.Cells[row, 7].Value = "-";
+						// The cast assumes IsAction is always stored as a boolean; any other value
+						// throws and aborts the export.
+						workSheet.Cells[row, 8].Value = ((bool)ingObj.Fields["IsAction"]);
+						if (ing.AggregateFunction != null)
+							workSheet.Cells[row, 9].Value = ing.AggregateFunction.Name;
+						else
+							workSheet.Cells[row, 9].Value = "-";
 
-        internal Dictionary<string, AggregatedGroup> ObjectGroups
-        {
-            get
-            {
-                return _ObjectGroups;
-            }
-        }
+						if (ing.AggregateDefinition != null)
+							workSheet.Cells[row, 10].Value = ing.AggregateDefinition.Name;
+						else
+							workSheet.Cells[row, 10].Value = "-";
+						workSheet.Cells[row, 11].Value = false;
+						// TotalCode is a live formula joining prefix, recipe code and index with
+						// dots, e.g. cells "A", "12" and "3" give "A.12.3", matching the
+						// Ingredient column on the knot sheets.
+						workSheet.Cells[row, 12].Formula = "CONCATENATE(" + workSheet.Cells[row, 2].Address + ",\".\"," + workSheet.Cells[row, 3].Address + ",\".\"," + workSheet.Cells[row, 4].Address + ")";
+					}
+					workSheet.Cells[workSheet.Dimension.Address].AutoFitColumns();
+					#endregion
 
-        internal ORID ORID
-        {
-            get
-            {
-                return _vertex.ORID;
-            }
-        }
-        internal Book Owner
-        {
-            get
-            {
-                return _owner;
-            }
-        }
-        internal ProcessedIngredient ProcessedIngredient
-        {
-            get
-            {
-                return _processedIngredient;
-            }
-        }
-        internal string Key
-        {
-            get
-            {
-                return _vertex["Key"].ToString();
-            }
-        }
-        private ProcessedKnot(Book Book, BIKnot Knot)
-        {
-            _owner = Book;
-            _knot = Knot;
-        }
-        internal ProcessedKnot(Book Book, ODocument Vertex, bool LightWeightCreation, bool Recalculate)
-        {
-            _vertex = Vertex;
+					#region sheet for ICKnots Table
+					// ICKnots are reached through DefinedBy as well, since they hang off
+					// ingredients rather than the book directly.
+					traversal = new OTraverse(Book.ORID).Out("Needs", "NeedsWhat", "DefinedBy").WhereClass("ICKnots").ToString();
+					result = Book.Database.Query(traversal);
 
-            var newContent = (string)_vertex["Calculation"];
-            JSONCalculationDef JSONCalcDef=Newtonsoft.Json.JsonConvert.DeserializeObject<JSONCalculationDef>(newContent);
-            // The calculation is always rebuilt from the JSON stored on the vertex, even on a
-            // lightweight load, so Calculate can run without the IC knot.
-            _calculation = new Calculation(Book, JSONCalcDef,false);
-            _owner = Book;
-            if (!LightWeightCreation)
-            {
+					if (sheetCounter == package.Workbook.Worksheets.Count)
+						workSheet = package.Workbook.Worksheets.Add("ICKnots");
+					else
+						workSheet = package.Workbook.Worksheets[sheetCounter];
+					sheetCounter++;
+					workSheet.Name = "ICKnots";
+					row = 1;
+					workSheet.Cells[row, 1].Value = "ORID";
+					workSheet.Cells[row, 2].Value = "Ingredient";
+					workSheet.Cells[row, 3].Value = "Calculation";
+					workSheet.Cells[row, 4].Value = "DesignPhase";
+					workSheet.Cells[row, 5].Value = "Discipline";
+					workSheet.Cells[row, 6].Value = "ModelOption";
+					workSheet.Cells[row, 7].Value = "Delete";
+					maxCol = 7;
+					workSheet.Cells[row, 1, row, maxCol].StyleName = "Headers";
+					foreach (ODocument icknotObj in result)
+					{
+						ICKnot icknot = new ICKnot(Book, icknotObj, null);
+						row++;
+						string orid = icknotObj.ORID.RID.Remove(0, 1);
+						workSheet.Cells[row, 1].Hyperlink = new ExcelHyperLink(url + orid) { Display = icknotObj.ORID.RID };
 
-                // The BI knot is loaded before the objects because AddObject reads
-                // _knot.Ingredient to choose each object's group key.
-                string traverse = new OTraverse().Out("BasedOnBIKnot").From(Vertex.ORID).WhereClass("BIKnots").ToString();
-                var knot = Book.Database.Query(traverse);
-                if (knot.Count > 0) _knot = new BIKnot(Book, knot[0], false);
-                 
-                traverse = new OTraverse().Out("AssociatedIngredient").From(Vertex.ORID).WhereClass("ProcessedIngredients").ToString();
-                var ing = Book.Database.Query(traverse);
-                // The ingredient is loaded lightweight, so it does not traverse back to its knots
-                // and this load cannot recurse.
-                if (ing.Count > 0) _processedIngredient = new ProcessedIngredient(Book, ing[0], true,Recalculate);
-                    
-                
+						workSheet.Cells[row, 2].Value = icknot.Ingredient.Prefix + "." + icknot.Ingredient.RecipeCode + "." + icknot.Ingredient.Index;
+						workSheet.Cells[row, 3].Value = icknot.Calculation.Name;
 
-                //fetch included elements
-                traverse = new OTraverse().Out("ContainsObject").From(_vertex.ORID).WhereClass("ProcessedObjects").ToString();
-                var qResult = Book.Database.Query(traverse);
-                ODocument oDoc = null;
-                for (int i = 0; i < qResult.Count; i++)
-                {
-                    oDoc =  qResult[i];
-                    ProcessedObject po = new ProcessedObject(this, oDoc);
-                    
-                    // Fetch Parameters to processed objects
-                    traverse = new OTraverse().Out("HasProcessedParameter").From(po.ORID).WhereClass("ProcessedParameters").ToString();
-                    IEnumerable<ODocument> qvResult = _owner.Database.Query(traverse);
+						// Lists are written as bracketed comma-separated names, e.g. "[A,B]", or
+						// "[]" when the set is null or empty. The separator check compares against
+						// the last value by reference, so a name repeated in the last slot still
+						// gets no trailing comma only at the end.
+						string phases = "[";
+						if(icknot.DesignPhases != null)
+						{
+							foreach (DesignPhase phase in icknot.DesignPhases.Values)
+							{
+								phases += phase.Name;
+								if (phase != icknot.DesignPhases.Values.Last())
+									phases += ",";
+							}
+						}
+						phases += "]";
+						workSheet.Cells[row, 4].Value = phases;
 
-                    ODocument k;
-                    // Only vertices of class ProcessedParameters become parameters. Parameters are
-                    // keyed by name on the object.
-                    for (int ik = 0; ik < qvResult.Count(); ik++)
-                    {
-                        k = qvResult.ElementAt(ik);
-                        if (k.OClassName == "ProcessedParameters")
-                        {
-                            ProcessedParameter pm = new ProcessedParameter(po, k);
-                            po.AddParameter(pm, ParamDicOption.byName);
-                        }
-                    }
-                    // The parameters are loaded first, since grouping by a parameter value reads
-                    // them. The associated processed ingredient supplies the recipe code used as a
-                    // group key, so a knot with contained objects relies on the AssociatedIngredient
-                    // edge being found.
-                    AddObject(po, _processedIngredient.RecipeCode);
+						string discs = "[";
+						if (icknot.Disciplines != null)
+						{
+							foreach (Discipline disc in icknot.Disciplines.Values)
+							{
+								discs += disc.Name;
+								if (disc != icknot.Disciplines.Values.Last())
+									discs += ",";
+							}
+						}
+						discs += "]";
+						workSheet.Cells[row, 5].Value = discs;
 
-                   
-                }
-                    
-                    
-                
-            }
-            // Stored results are reused only when they are present, not the "empty" marker written
-            // by Store/Update, and no recalculation is asked for. Otherwise the groups come from
-            // the objects added above, or stay null on a lightweight load.
-            if (_vertex["Results"] != null)
-            {
-                if(_vertex["Results"].ToString() != "empty" && !Recalculate)
-                {
- 
+						string opts = "[";
+						if (icknot.ProjectOptions != null)
+						{
+							foreach (ProjectOption opt in icknot.ProjectOptions.Values)
+							{
+								opts += opt.Name;
+								if (opt != icknot.ProjectOptions.Values.Last())
+									opts += ",";
+							}
+						}
+						opts += "]";
+						workSheet.Cells[row, 6].Value = opts;
+						workSheet.Cells[row, 7].Value = false;
+					}
+					workSheet.Cells[workSheet.Dimension.Address].AutoFitColumns();
+					#endregion
 
-                _ObjectGroups = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, AggregatedGroup>>(_vertex["Results"].ToString());
-                }
-            }
-            
+					#region sheet for BIKnots Table
 
+					traversal = new OTraverse(Book.ORID).Out("Needs", "NeedsWhat").WhereClass("BIKnots").ToString();
+					result = Book.Database.Query(traversal);
 
+					if (sheetCounter == package.Workbook.Worksheets.Count)
+						workSheet = package.Workbook.Worksheets.Add("BIKnots");
+					else
+						workSheet = package.Workbook.Worksheets[sheetCounter];
+					sheetCounter++;
+					workSheet.Name = "BIKnots";
+					row = 1;
+					workSheet.Cells[row, 1].Value = "ORID";
+					workSheet.Cells[row, 2].Value = "Book";
+					workSheet.Cells[row, 3].Value = "Ingredient";
+					workSheet.Cells[row, 4].Value = "MatchingParameter";
+					workSheet.Cells[row, 5].Value = "MatchingValue";
+					workSheet.Cells[row, 6].Value = "DesignPhase";
+					workSheet.Cells[row, 7].Value = "Discipline";
+					workSheet.Cells[row, 8].Value = "ModelOption";
+					workSheet.Cells[row, 9].Value = "Delete";
+					maxCol = 9;
+					workSheet.Cells[row, 1, row, maxCol].StyleName = "Headers";
+					foreach (ODocument biknotObj in result)
+					{
+						BIKnot biknot = new BIKnot(Book, biknotObj, false);
+						row++;
+						string orid = biknotObj.ORID.RID.Remove(0, 1);
+						workSheet.Cells[row, 1].Hyperlink = new ExcelHyperLink(url + orid) { Display = biknotObj.ORID.RID };
 
-        }
+						workSheet.Cells[row, 2].Value = Book.Name;
+						workSheet.Cells[row, 3].Value = biknot.Ingredient.Prefix + "." + biknot.Ingredient.RecipeCode + "." + biknot.Ingredient.Index;
+						workSheet.Cells[row, 4].Value = biknot.MatchingParameter.NameInDb;
+						workSheet.Cells[row, 5].Value = biknot.MatchingValue;
 
-        /// <summary>
-        /// This Node constructs a processed knot from a given model version and BI knot.
-        /// It returns the knot with the calculation of the matching IC knot, or null when no IC knot
-        /// fits the discipline, design phase and option of the model version.
-        /// </summary>
-        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
-        public static ProcessedKnot ByVersionAndBIKnot(ModelVersion version, BIKnot knot)
-        {
-            // The knot is created without a vertex. It is persisted only later, by Store.
-            ProcessedKnot retPK = new ProcessedKnot(version.Owner, knot);
-            List<ICKnot> knotList = new List<ICKnot>();
-            string traverse = new OTraverse(knot.ORID)
-                .Out("NeedsWhat","DefinedBy").WhereClass("ICKnots").ToString();
+						string phases = "[";
+						if (biknot.DesignPhases != null)
+						{
+							foreach (DesignPhase phase in biknot.DesignPhases.Values)
+							{
+								phases += phase.Name;
+								if (phase != biknot.DesignPhases.Values.Last())
+									phases += ",";
+							}
+						}
+						phases += "]";
+						workSheet.Cells[row, 6].Value = phases;
 
-            var qResult = version.Owner.Database.Query(traverse);
-            if (qResult.Count > 0)
-            {
-                // Only the first IC knot reached through NeedsWhat/DefinedBy is considered. If
-                // that one does not match the version's discipline, design phase and option, the
-                // result is null even when other IC knots exist.
-                ICKnot ickn = new ICKnot(version.Owner, qResult[0], knot.Ingredient);
+						string discs = "[";
+						if (biknot.Disciplines != null)
+						{
+							foreach (Discipline disc in biknot.Disciplines.Values)
+							{
+								discs += disc.Name;
+								if (disc != biknot.Disciplines.Values.Last())
+									discs += ",";
+							}
+						}
+						discs += "]";
+						workSheet.Cells[row, 7].Value = discs;
 
-                bool check = ickn.HasDiscipline(version.Discipline) && ickn.HasDesignPhase(version.DesignPhase) && ickn.HasModelOption(version.ProjectOption);
-                if (check)
-                {
-                    retPK.SetCalculation(ickn.Calculation);
-                    return retPK;
-                }
-            }
-            return null; 
+						string opts = "[";
+						if (biknot.ProjectOptions != null)
+						{
+							foreach (ProjectOption opt in biknot.ProjectOptions.Values)
+							{
+								opts += opt.Name;
+								if (opt != biknot.ProjectOptions.Values.Last())
+									opts += ",";
+							}
+						}
+						opts += "]";
+						workSheet.Cells[row, 8].Value = opts;
+						workSheet.Cells[row, 9].Value = false;
+					}
+					workSheet.Cells[workSheet.Dimension.Address].AutoFitColumns();
 
+					#endregion
 
+					#region sheet for Recipes Table
+					if (sheetCounter == package.Workbook.Worksheets.Count)
+						workSheet = package.Workbook.Worksheets.Add("Recipes");
+					else
+						workSheet = package.Workbook.Worksheets[sheetCounter];
+					sheetCounter++;
+					workSheet.Name = "Recipes";
 
-        }
-        public static void CreateIngredientEdge(ProcessedKnot knot, ProcessedIngredient ingredient)
-        {
-            if(ingredient!= null && knot!=null)
-            {
-                knot.Owner.Database.Create.Edge("AssociatedIngredient")
-                       .From(knot.ORID)
-                       .To(ingredient.ORID).Run();
-            }
-        }
-        /// <summary>
-        /// A null calculation is ignored. Groups are recalculated only once objects have been
-        /// added, and the database is written only when the knot already has a vertex.
-        /// </summary>
-        internal void SetCalculation(Calculation Calculation)
-        {
-            if (Calculation != null)
-            {
-                _calculation = Calculation;
-                if (_ObjectGroups != null) Calculate();
-                if (_vertex != null)  Update() ;
-            }
-        }
+					result = Book.Database.Select().From("Recipes").ToList();
+					row = 1;
+					workSheet.Cells[row, 1].Value = "ORID";
+					workSheet.Cells[row, 2].Value = "RecipeLink";
+					workSheet.Cells[row, 3].Value = "Template";
+					workSheet.Cells[row, 4].Value = "Name";
+					workSheet.Cells[row, 5].Value = "Code";
+					workSheet.Cells[row, 6].Value = "Wildcard";
+					workSheet.Cells[row, 7].Value = "Aggregate";
+					workSheet.Cells[row, 8].Value = "ShowDetail";
+					workSheet.Cells[row, 9].Value = "Show";
+					workSheet.Cells[row, 10].Value = "Delete";
+					maxCol = 10;
+					workSheet.Cells[row, 1, row, maxCol].StyleName = "Headers";
 
-        internal void AddObject(ProcessedObject Object, string RecipeCode)
-        {
-            AggregatedGroup aggregation=null;
-            string aggregateValue = "All";
-            // Objects fall into one group named "All" unless the ingredient's aggregate definition
-            // asks for grouping by estimate code or by a parameter value. Grouping by estimate
-            // code takes precedence.
-            if (_ObjectGroups == null)
-            {
-                _ObjectGroups = new Dictionary<string, AggregatedGroup>();
-            }
-            if (_knot.Ingredient.AggregateDefinition != null)
-            { 
-                if (_knot.Ingredient.AggregateDefinition.AggregateOnEstimateCode)
-                {
-                    aggregateValue = RecipeCode;
-                }
-                else if (_knot.Ingredient.AggregateDefinition.AggregateAuto)
-                {
-                    string n = _knot.Ingredient.AggregateDefinition.Parameter.NameInDb;
-                    // The group key is the object's value for that parameter, so objects without
-                    // the parameter depend on what ParameterValue returns for a missing name.
-                    aggregateValue = Object.ParameterValue(n).Value;
-                }
-            }
-            if (!_ObjectGroups.ContainsKey(aggregateValue))
-            {
-                aggregation = new AggregatedGroup(aggregateValue);
-                _ObjectGroups.Add(aggregateValue, aggregation);
-                
-            }else
-            {
-                aggregation = _ObjectGroups[aggregateValue];
-                
-            }
-            aggregation.AddObject(Object);
+					foreach (ODocument recipe in result)
+					{
+						row++;
 
-            
-        }
+						string orid = recipe.ORID.RID.Remove(0, 1);
+						workSheet.Cells[row, 1].Hyperlink = new ExcelHyperLink(url + orid) { Display = recipe.ORID.RID };
 
-        /// <summary>
-        /// Each group is recalculated from its objects with the ingredient's aggregate function.
-        /// Groups stay separate here and are combined per key later by
-        /// ProcessedIngredient.Aggregate.
-        /// </summary>
-        internal void Calculate()
-        {
-            if (_ObjectGroups != null)
-            {
-                foreach (AggregatedGroup group in _ObjectGroups.Values)
-                {
-                    group.Calculate(_knot.Ingredient.AggregateFunction, _calculation);
-                }
+						workSheet.Cells[row, 4].Value = recipe.Fields["Name"].ToString();
+						workSheet.Cells[row, 5].Value = recipe.Fields["Code"].ToString();
+						workSheet.Cells[row, 6].Value = recipe.Fields["Wildcard"].ToString();
 
-            }
-        }
+						// TRAVERSE returns the start record itself as element 0, so a parent
+						// exists only when there are at least two results, and index 1 is the
+						// first one found.
+						List<ODocument> result2 = Book.Database.Query("TRAVERSE in(\"Child\") FROM " + recipe.ORID);
+						if (result2.Count > 1)
+						{
+							workSheet.Cells[row, 2].Value = result2[1].Fields["Code"].ToString();
+						}
+						else
+						{
+							workSheet.Cells[row, 2].Value = "-";
+						}
 
-        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
-        public void Store(ModelVersion version, ProcessedIngredient ingredient)
-        {
-            if (_owner != null)
-            {
-                // "empty" marks a knot without groups. The vertex constructor checks for this
-                // marker and skips deserialization when it finds it.
-                string aggGroupResults = "empty";
-                if (_ObjectGroups != null && _ObjectGroups.Count > 0) aggGroupResults = Newtonsoft.Json.JsonConvert.SerializeObject(_ObjectGroups);
+						result2 = Book.Database.Query("TRAVERSE in(\"HasRecipe\") FROM " + recipe.ORID);
+						// Without a template through HasRecipe, column 3 is left empty rather than
+						// "-".
+						if (result2.Count > 1)
+						{
+							workSheet.Cells[row, 3].Value = result2[1].Fields["Name"].ToString();
+						}
+					}
+					workSheet.Cells[workSheet.Dimension.Address].AutoFitColumns();
+					#endregion
 
-                string calcString = Newtonsoft.Json.JsonConvert.SerializeObject(new JSONCalculationDef(_calculation));
-                  // The vertex must be created before the edges, because ORID reads _vertex.
-                  _vertex = _owner.Database.Create.Vertex("ProcessedKnots")
-                        .Set("Key", _knot.Ingredient.FullCode)
-                        .Set("MatchingParameter", _knot.MatchingParameter.Definition)
-                        .Set("MatchingValue", _knot.MatchingValue)
-                        .Set("Calculation", calcString)
-                        .Set("Results", aggGroupResults)
-                        .Set("Version", version.ORID)
-                    .Run();
-
-
-                // Links the stored knot to its source BI knot. The vertex constructor follows this
-                // edge to reload _knot.
-                _owner.Database.Create.Edge("BasedOnBIKnot")
-                   .From(this.ORID)
-                   .To(_knot.ORID).Run();
-
-               if(ingredient != null)
-               {
-                   _owner.Database.Create.Edge("AssociatedIngredient")
-                       .From(_vertex.ORID)
-                       .To(ingredient.ORID).Run();
-               }
-            }
-        }
-
-        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
-        public void Update()
-        {
-            if (_owner != null)
-            {
-                string aggGroupResults = "empty";
-                if (_ObjectGroups != null && _ObjectGroups.Count > 0) aggGroupResults = Newtonsoft.Json.JsonConvert.SerializeObject(_ObjectGroups);
-
-     
-                _owner.Database.Update(_vertex.ORID)
-                    .Set("MatchingParameter", _knot.MatchingParameter.Definition)
-                    .Set("MatchingValue", _knot.MatchingValue)
-                    .Set("Results", aggGroupResults)
-                .Run();
-
-
-            }
-        }
-    }
+					//Save file
+					FileStream xlFile = File.Create(ExportPath + System.IO.Path.DirectorySeparatorChar + System.IO.Path.GetFileNameWithoutExtension(Book.Name) + ".xlsx");
+					package.SaveAs(xlFile);
+					xlFile.Close();
+				}
+			}
+		}
+	}
 }
