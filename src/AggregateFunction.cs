@@ -30,7 +30,7 @@ namespace BIMBook
         {
             get
             {
-                if (_definedByVertex) return (string)_vertex.ORID.RID;
+                if (_definedByVertex) return _vertex.ORID.RID;
                 else return _definition.ORID;
             }
         }

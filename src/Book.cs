@@ -68,7 +68,6 @@ namespace BIMBook
 			if (book._vertex == null || book.ORID == null)
 			{
 				db.Dispose();
-				book = null;
 				throw new System.InvalidOperationException("No connection with database!");
 			}
 			return book;

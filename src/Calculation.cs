@@ -208,7 +208,7 @@ namespace BIMBook
                             {
                                 try
                                 {
-                                    OEdge ed = Book.Database.Create.Edge("UsesParameter").From(thisCalc.ORID).To(paramQuery[0].ORID)
+                                    Book.Database.Create.Edge("UsesParameter").From(thisCalc.ORID).To(paramQuery[0].ORID)
                                         .Set("ParamInFormula", param.ParamInFormula)
                                         .Run();
                                 }
@@ -220,21 +220,18 @@ namespace BIMBook
                             else errMsgs.Add(String.Format("Parameter {0} not unique by name", param.AssociatedParam));
 
                         }
-                        Dictionary<string, Object> output = new Dictionary<string, object>
+                        return new Dictionary<string, object>
                         {
                             {"Calculation", thisCalc },
                             {"Error", errMsgs }
                         };
-
-                        return output;
                     }
                     catch (Exception e)
                     {
                         errMsgs.Add(e.Message);
-                        Dictionary<string, Object> output = new Dictionary<string, object> {
+                        return new Dictionary<string, object> {
                             { "Calculation", null },
                             { "Error", errMsgs } };
-                        return output;
                     }
                 }
                 else
@@ -271,7 +268,7 @@ namespace BIMBook
                             {
                                 try
                                 {
-                                    OEdge ed = Book.Database.Create.Edge("UsesParameter").From(thisCalc.ORID).To(paramQuery[0].ORID)
+                                    Book.Database.Create.Edge("UsesParameter").From(thisCalc.ORID).To(paramQuery[0].ORID)
                                         .Set("ParamInFormula", param.ParamInFormula)
                                         .Run();
                                 }
@@ -286,23 +283,20 @@ namespace BIMBook
                     // Rebuilt from the updated record and edges.
                     thisCalc = new Calculation(Book, Book.Database.Select().From("Calculations").Where("@rid").Equals(thisCalc.ORID).ToList()[0]);
 
-                    Dictionary<string, Object> output = new Dictionary<string, object>
+                    return new Dictionary<string, object>
                     {
                         {"Calculation", thisCalc },
                         {"Error", errMsgs }
                     };
-
-                    return output;
                 }                
             }
             else
             {
-                Dictionary<string, Object> output = new Dictionary<string, object>
+                return new Dictionary<string, object>
                 {
                     {"Calculation", null },
                     {"Error", "JSON is null" }
                 };
-                return output;
             }
         }
 
@@ -347,7 +341,7 @@ namespace BIMBook
                             // A missing or unparsable value gives no result for this object.
                             ar.setArgumentValue(Double.Parse(parameterValue));
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             return null;
                         }

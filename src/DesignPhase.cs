@@ -49,12 +49,10 @@ namespace BIMBook
             else
             {
                 JSONbaseItemDef def = JsonConvert.DeserializeObject<JSONbaseItemDef>(JSON);
-                bool create = false;
                 // ORID must be present in the JSON, since a null value throws on ToUpper.
                 if (def == null) errMsgs.Add("JSON empty");
                 else if (def.ORID.ToUpper().Equals("NEW"))
                 {
-                    create = true;
                     objList = Book.Database.Select().From("DesignPhases").Where("Name").Equals(def.Name).ToList();
                     if (objList.Count == 0)
                     {
@@ -87,13 +85,11 @@ namespace BIMBook
                     }
                 }
             }
-            Dictionary<string, Object> output = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 {"DesignPhase", DesignPhase },
                 {"Errors", errMsgs }
             };
-
-            return output;
         }
 
         /// <summary>

@@ -84,13 +84,11 @@ namespace BIMBook
                     }
                 }
             }
-            Dictionary<string, Object> output = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 {"Discipline", Discipline },
                 {"Errors", errMsgs }
             };
-
-            return output;
         }
 
         /// <summary>

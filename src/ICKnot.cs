@@ -105,8 +105,6 @@ namespace BIMBook
             // switch unmatched.
             List<ODocument> result = Book.Database.Query(query);
 
-            _ingredient = Ingredient;
-
             foreach (var doc in result)
             {
                 // Sort based on class, there should be no others than mentioned 

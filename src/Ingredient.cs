@@ -226,13 +226,11 @@ namespace BIMBook
 
             }
 
-            Dictionary<string, Object> output = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 {"Ingredient", ing },
                 {"Errors", errMsgs }
             };
-
-            return output;
         }
         /// <summary>
         /// Groups the book's ingredients by matching parameter name, then by matching value. Knots
@@ -339,14 +337,7 @@ namespace BIMBook
                 if (objList.Count > 0)
                 {
                     Book.Database.Delete.Edge("AggregateUsing").From(this.ORID).Run();
-                    try
-                    {
-                        OEdge ed = Book.Database.Create.Edge("AggregateUsing").From(_vertex.ORID).To(objList[0].ORID).Run();
-                    }
-                    catch (Exception e)
-                    {
-                        throw;
-                    }
+                    Book.Database.Create.Edge("AggregateUsing").From(_vertex.ORID).To(objList[0].ORID).Run();
                 }
             }
             else
@@ -364,14 +355,7 @@ namespace BIMBook
                 if (objList.Count > 0)
                 {
                     Book.Database.Delete.Edge("UnitedBy").From(this.ORID).Run();
-                    try
-                    {
-                        OEdge ed = Book.Database.Create.Edge("UnitedBy").From(_vertex.ORID).To(objList[0].ORID).Run();
-                    }
-                    catch (Exception e)
-                    {
-                        throw;
-                    }
+                    Book.Database.Create.Edge("UnitedBy").From(_vertex.ORID).To(objList[0].ORID).Run();
                 }
             }
             else

@@ -131,11 +131,7 @@ namespace BIMBook
                                             .OrderBy("PushTime")
                                             .ToList();
             if (vertices.Count == 0) return null;
-            else
-            {
-                ModelVersion model = new ModelVersion(Model, vertices[vertices.Count - 1]);
-                return model;
-            }
+            else return new ModelVersion(Model, vertices[vertices.Count - 1]);
         }
     }
 }

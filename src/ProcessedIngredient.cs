@@ -293,11 +293,7 @@ namespace BIMBook
                .ToList();
 
             if (ingresults.Count > 0) return new ProcessedIngredient(version.Owner, ingresults[0],true,true);
-            else
-            {
-                ProcessedIngredient newIngredient = new ProcessedIngredient(version, ingredient);
-                return newIngredient;
-            }
+            else return new ProcessedIngredient(version, ingredient);
         }
     }
 }

@@ -52,7 +52,7 @@ namespace BIMBook
                                .Run();
                 // HasProcessedModel from the book is what ByRevitModel searches, so without this
                 // edge the same file would be created again.
-                OEdge edge = Owner.Database.Create.Edge("HasProcessedModel")
+                Owner.Database.Create.Edge("HasProcessedModel")
                             .From(Owner.ORID)
 							.To(this._vertex.ORID)
 							.Run();
@@ -315,7 +315,6 @@ namespace BIMBook
                     worksheet.Cells[1, 1, row, endCol].StyleName = "Headers";
                     row += 2;
                     //write out all the recipes
-                    int topRow = row;
                     // Depth-first walk: first child, else next sibling, else climb to an ancestor
                     // with a sibling; ends when the climb reaches a root.
                     foreach (Recipe recipe in Template.StartingRecipes)
@@ -410,7 +409,7 @@ namespace BIMBook
                     worksheet.Cells[1, 10, row, 10].Style.Numberformat.Format = "0.00";
                 }
                 // File.Create overwrites any existing Meetstaat.xlsx in ExportPath.
-                var xlFile = File.Create(ExportPath + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension("Meetstaat") + ".xlsx");
+                var xlFile = File.Create(ExportPath + Path.DirectorySeparatorChar + "Meetstaat.xlsx");
                 package.SaveAs(xlFile);
                 xlFile.Close();
             }

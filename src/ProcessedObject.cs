@@ -138,11 +138,7 @@ namespace BIMBook
                                                           .Where("ObjectId")
                                                           .Equals(revitObjectGuid).ToList();
             if (ProcessedObjects.Count == 0) return null;
-            else
-            {
-                ProcessedObject Pobject = new ProcessedObject(knot, ProcessedObjects[0]);
-                return Pobject;
-            }
+            else return new ProcessedObject(knot, ProcessedObjects[0]);
         }
     }
     internal class Definition
@@ -236,8 +232,7 @@ namespace BIMBook
             {
                 throw new System.InvalidOperationException("ProcessedObject or Parameter is null");
             }
-            ProcessedParameter newParam = new ProcessedParameter(ProcessedObject, Parameter,Value,Units);
-            return (newParam);
+            return new ProcessedParameter(ProcessedObject, Parameter,Value,Units);
         }
         /// <summary>
         /// Lists the parameters reachable from an object; failures are returned in Errors rather

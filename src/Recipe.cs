@@ -36,15 +36,15 @@ namespace BIMBook
         }
         internal string Wildcard
         {
-            get{return (string)_vertex["Wildcard"].ToString();}
+            get{return _vertex["Wildcard"].ToString();}
         }
         internal string Code
         {
-            get{return (string)_vertex["Code"].ToString();}
+            get{return _vertex["Code"].ToString();}
         }
         internal string Name
         {
-            get { return (string)_vertex["Name"].ToString(); }
+            get { return _vertex["Name"].ToString(); }
         }
         internal Dictionary<string, List<ProcessedIngredient>> Ingredients
         {

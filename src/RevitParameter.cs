@@ -179,7 +179,7 @@ namespace BIMBook
                                 .Set("Description", Definition.ParamDescription)
                                 .Set("Units", Definition.Units)
                                 .Run();
-                            var sqlResult4 = Book.Database.Create.Edge("UsesModelParameter")
+                            Book.Database.Create.Edge("UsesModelParameter")
                                     .From(Pr.ORID)
                                     .To(Rvt.ORID)
                                     .Run();
