@@ -272,22 +272,22 @@ namespace BIMBook
                 _units = Calculation.Units;
                 foreach (ProcessedObject processedObject in _objects)
                 {
-                    string Tmp = Calculation.Calculate(processedObject);
+                    string result = Calculation.Calculate(processedObject);
                     // A null calculation result is skipped, so it affects neither the value nor
                     // the count.
-                    if (Tmp != null)
+                    if (result != null)
                     {
                         switch (AggregateFunction.GroupFormula)
                         {
                             case "sum()":
-                                if (_value == null) _value = Tmp;
-                                else _value = (double.Parse(_value) + double.Parse(Tmp)).ToString();
+                                if (_value == null) _value = result;
+                                else _value = (double.Parse(_value) + double.Parse(result)).ToString();
                                 break;
                             case "count()":
                                 // For count() each object's calculation result must parse as an
                                 // integer, and the results are summed. Two objects returning "1"
                                 // and "3" give a count of 4.
-                                _count += int.Parse(Tmp);
+                                _count += int.Parse(result);
                                 _value = _count.ToString();
                                 break;
                             // This keeps a running mean. For results 2 then 4: after the first,
@@ -296,14 +296,14 @@ namespace BIMBook
                             case "avg()":
                                 if (_value == null)
                                 {
-                                    _value = Tmp;
+                                    _value = result;
                                     _count = 1;
                                 }
                                 else
                                 {
                                     double x = double.Parse(_value) * _count;
                                     _count = _count + 1;
-                                    x = (x + double.Parse(Tmp)) / Count;
+                                    x = (x + double.Parse(result)) / Count;
                                     _value = x.ToString();
                                 }
                                 break;
@@ -311,7 +311,7 @@ namespace BIMBook
                             // objects whose last result is "1.2" give "3 x 1.2".
                             case "countunityvalue()":
                                 _count = _count + 1;
-                                _value = _count.ToString() + " x " + Tmp;
+                                _value = _count.ToString() + " x " + result;
                                 break;
                             default:
 

@@ -31,32 +31,32 @@ namespace BIMBook
         public Book Owner { get { return _owner; } }
         public ORID ORID { get { return _vertex.ORID; } }
         /// <summary>
-        /// Returns the Ingredient associated with the BeKnot
+        /// Returns the Ingredient associated with the BIKnot
         /// </summary>
         public Ingredient Ingredient { get { return _ingredient; } }
 
         /// <summary>
-        /// Returns the Design Phases associated with the BeKnot. May be empty
+        /// Returns the Design Phases associated with the BIKnot. May be empty
         /// </summary>
         public Dictionary<string, DesignPhase> DesignPhases { get { return _designPhase; } }
 
         /// <summary>
-        /// Returns the Discipilines associated with the BeKnot. May be empty
+        /// Returns the Disciplines associated with the BIKnot. May be empty
         /// </summary>
         public Dictionary<string, Discipline> Disciplines { get { return _discipline; } }
 
         /// <summary>
-        /// Returns the Model Options associated with the BeKnot. , May be empty
+        /// Returns the Model Options associated with the BIKnot. , May be empty
         /// </summary>
         public Dictionary<string, ProjectOption> ProjectOptions { get { return _modelOption; } }
 
         /// <summary>
-        /// Matching parameter type of the BeKnot
+        /// Matching parameter type of the BIKnot
         /// </summary>
         public RevitParameter MatchingParameter { get { return _matchingParameter; } }
 
         /// <summary>
-        /// Matching parameter value of the BeKnot
+        /// Matching parameter value of the BIKnot
         /// </summary>
         public string MatchingValue { get { return _vertex["MatchingValue"].ToString(); } }
 
@@ -140,20 +140,20 @@ namespace BIMBook
                         break;
                     case "DesignPhases":
                         if (_designPhase == null) _designPhase = new Dictionary<string, DesignPhase>();
-                        var Dp = new DesignPhase(Book, Doc);
+                        var phase = new DesignPhase(Book, Doc);
                         // Dictionary.Add throws if two linked phases share a Name. The same holds
                         // for disciplines and options.
-                        _designPhase.Add(Dp.Name, Dp);
+                        _designPhase.Add(phase.Name, phase);
                         break;
                     case "Disciplines":
                         if (_discipline == null) _discipline = new Dictionary<string, Discipline>();
-                        var dp = new Discipline(Book, Doc);
-                        _discipline.Add(dp.Name, dp);
+                        var discipline = new Discipline(Book, Doc);
+                        _discipline.Add(discipline.Name, discipline);
                         break;
                     case "ModelOptions":
                         if (_modelOption == null) _modelOption = new Dictionary<string, ProjectOption>();
-                        var po = new ProjectOption(Book, Doc);
-                        _modelOption.Add(po.Name, po);
+                        var option = new ProjectOption(Book, Doc);
+                        _modelOption.Add(option.Name, option);
                         break;
                 }
             }
@@ -261,10 +261,10 @@ namespace BIMBook
                 }               
                 // When creation failed, Knot is null and no links are made. When the ORID was not
                 // NEW, the lookup above filters @rid with a plain string.
-                var em = Knot == null ? null : Book.Database.Query("SELECT FROM(TRAVERSE out() FROM  " + Knot._vertex.ORID.RID + ") WHERE @class <> 'BIKnots'");
+                var linkedDocs = Knot == null ? null : Book.Database.Query("SELECT FROM(TRAVERSE out() FROM  " + Knot._vertex.ORID.RID + ") WHERE @class <> 'BIKnots'");
                 // Ingredient and matching parameter edges are added only when the knot has no
                 // outgoing vertices besides itself. This avoids duplicate links on an update.
-                if (em != null && em.Count == 0)
+                if (linkedDocs != null && linkedDocs.Count == 0)
                 {
                     // The ingredient code needs at least four dot-separated parts. "P.A.B.3"
                     // matches prefix P, code A.B and index 3. Fewer parts find no ingredient.

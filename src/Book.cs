@@ -209,10 +209,10 @@ namespace BIMBook
 						// each edge to its Parameters vertex, so every pair carries both the
 						// edge's data and the parameter it points to.
 						traversal = new OTraverse(calculation.ORID).OutE("UsesParameter").WhereClass("UsesParameter").ToString();
-						var result2 = Book.Database.Query(traversal);
-						while (q < result2.Count)
+						var edges = Book.Database.Query(traversal);
+						while (q < edges.Count)
 						{
-							calcParam = result2[q];
+							calcParam = edges[q];
 							traversal = new OTraverse(calcParam.ORID).Out("UsesParameter").WhereClass("Parameters").ToString();
 							// This reuses result, but the foreach above already holds the
 							// enumerator of the original list, so the outer loop keeps iterating
@@ -578,22 +578,22 @@ namespace BIMBook
 						// TRAVERSE returns the start record itself as element 0, so a parent
 						// exists only when there are at least two results, and index 1 is the
 						// first one found.
-						List<ODocument> result2 = Book.Database.Query("TRAVERSE in(\"Child\") FROM " + recipe.ORID);
-						if (result2.Count > 1)
+						List<ODocument> linked = Book.Database.Query("TRAVERSE in(\"Child\") FROM " + recipe.ORID);
+						if (linked.Count > 1)
 						{
-							workSheet.Cells[row, 2].Value = result2[1].Fields["Code"].ToString();
+							workSheet.Cells[row, 2].Value = linked[1].Fields["Code"].ToString();
 						}
 						else
 						{
 							workSheet.Cells[row, 2].Value = "-";
 						}
 
-						result2 = Book.Database.Query("TRAVERSE in(\"HasRecipe\") FROM " + recipe.ORID);
+						linked = Book.Database.Query("TRAVERSE in(\"HasRecipe\") FROM " + recipe.ORID);
 						// Without a template through HasRecipe, column 3 is left empty rather than
 						// "-".
-						if (result2.Count > 1)
+						if (linked.Count > 1)
 						{
-							workSheet.Cells[row, 3].Value = result2[1].Fields["Name"].ToString();
+							workSheet.Cells[row, 3].Value = linked[1].Fields["Name"].ToString();
 						}
 					}
 					workSheet.Cells[workSheet.Dimension.Address].AutoFitColumns();

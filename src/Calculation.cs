@@ -69,8 +69,8 @@ namespace BIMBook
         private void Initialize() 
         {
             //0 is a placeholder, should be superceded in calculation
-            Argument arSomeArgument = new Argument(Formula[0].ToString(), 0);
-            _calculation = new Function("Herinnering", Formula, arSomeArgument);
+            Argument declaredArgument = new Argument(Formula[0].ToString(), 0);
+            _calculation = new Function("Herinnering", Formula, declaredArgument);
             if (_definedByDatabase)
             {
                 // Constants are stored as a bare JSON array, so they are wrapped as
@@ -85,7 +85,7 @@ namespace BIMBook
                         {
                             // A constant named like the declared argument sets that argument
                             // instead of defining a duplicate one.
-                            if (consts.ParamInFormula(i) == arSomeArgument.getArgumentName()) arSomeArgument.setArgumentValue(consts.Value(i));
+                            if (consts.ParamInFormula(i) == declaredArgument.getArgumentName()) declaredArgument.setArgumentValue(consts.Value(i));
                             else _calculation.defineArgument(consts.ParamInFormula(i), consts.Value(i));
                         }
                     }
@@ -95,7 +95,7 @@ namespace BIMBook
             {
                 foreach (JSONConstantDef constant in _definition.Constants)
                 {
-                    if (constant.ParamInFormula == arSomeArgument.getArgumentName()) arSomeArgument.setArgumentValue(constant.Value);
+                    if (constant.ParamInFormula == declaredArgument.getArgumentName()) declaredArgument.setArgumentValue(constant.Value);
                     else _calculation.defineArgument(constant.ParamInFormula, constant.Value);
                 }
                 foreach(JSONCalculationParameterDef param in _definition.CalculationParameters)

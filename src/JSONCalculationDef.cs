@@ -62,8 +62,8 @@ namespace BIMBook
             // Constants comes from a JSON string on the calculation; an empty or "null" string
             // leaves this list null.
             this.Constants = JsonConvert.DeserializeObject<List<JSONConstantDef>>(Calculation.Constants);
-            ODocument oTrav = null;
-            ODocument oTrav1;
+            ODocument edge = null;
+            ODocument parameter;
             String sql = new OTraverse(Calculation.ORID)
                             .OutE("UsesParameter")
                             .WhereClass("UsesParameter")
@@ -73,21 +73,21 @@ namespace BIMBook
             List<ODocument> traversal = Calculation.Owner.Database.Query(sql);
             for (int i = 0; i < traversal.Count; i++)
             {
-                oTrav = traversal[i];
+                edge = traversal[i];
                 sql = new OSqlSelect().Select("EXPAND(in)")
                                 .From("UsesParameter")
                                 .Where("@rid")
-                                .Equals(oTrav.ORID).ToString();
-                List<ODocument> in_parameter = Calculation.Owner.Database.Query(sql);
+                                .Equals(edge.ORID).ToString();
+                List<ODocument> parameters = Calculation.Owner.Database.Query(sql);
                 // Edges whose target no longer resolves are skipped, so CalculationParameters can
                 // hold fewer entries than there are edges.
-                if (in_parameter.Count > 0)
+                if (parameters.Count > 0)
                 {
-                    oTrav1 = in_parameter[0];
+                    parameter = parameters[0];
                     if (this.CalculationParameters == null) this.CalculationParameters = new List<JSONCalculationParameterDef>();
-                    this.CalculationParameters.Add(new JSONCalculationParameterDef(oTrav1, oTrav));
-                    oTrav1 = null;
-                    oTrav = null;
+                    this.CalculationParameters.Add(new JSONCalculationParameterDef(parameter, edge));
+                    parameter = null;
+                    edge = null;
                 }
             }
         }

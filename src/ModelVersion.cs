@@ -108,12 +108,12 @@ namespace BIMBook
                 String sql = new OTraverse(Vertex.ORID)
                              .Out("RequestedBy","NeededWhen","NeededFor")
                              .ToString();
-                List<ODocument> edges = this._owner.Database.Query(sql);
-                foreach(ODocument edge in edges)
+                List<ODocument> linkedDocs = this._owner.Database.Query(sql);
+                foreach(ODocument doc in linkedDocs)
                 {
-                    if (edge.OClassName == "DesignPhases") this._designPhase = new DesignPhase(Parent.Owner, edge);
-                    else if (edge.OClassName == "Disciplines") this._discipline = new Discipline(Parent.Owner, edge);
-                    else if (edge.OClassName == "ModelOptions") this._modelOption = new ProjectOption(Parent.Owner, edge);
+                    if (doc.OClassName == "DesignPhases") this._designPhase = new DesignPhase(Parent.Owner, doc);
+                    else if (doc.OClassName == "Disciplines") this._discipline = new Discipline(Parent.Owner, doc);
+                    else if (doc.OClassName == "ModelOptions") this._modelOption = new ProjectOption(Parent.Owner, doc);
                 }
             }
         }

@@ -87,7 +87,7 @@ namespace BIMBook
         internal ProcessedIngredient(ModelVersion version, Ingredient baseIngredient)
         {
             _owner = baseIngredient.Owner;
-            String Uni = "Unknown";
+            String units = "Unknown";
 
 
             if (_owner != null)
@@ -104,7 +104,7 @@ namespace BIMBook
                     .Set("Remarks", baseIngredient.Remarks)
                     .Set("RecipeCode", baseIngredient.RecipeCode)
                     .Set("Key", baseIngredient.IndexedRecipeCode)
-                    .Set("Units", Uni)
+                    .Set("Units", units)
                     .Set("AggregateFuntion", AggFunction)
                     .Set("Count", 0)
                     .Set("Value", "0")

@@ -91,26 +91,26 @@ namespace BIMBook
 
                 //fetch included elements
                 traverse = new OTraverse().Out("ContainsObject").From(_vertex.ORID).WhereClass("ProcessedObjects").ToString();
-                var qResult = Book.Database.Query(traverse);
-                ODocument oDoc = null;
-                for (int i = 0; i < qResult.Count; i++)
+                var objectDocs = Book.Database.Query(traverse);
+                ODocument objectDoc = null;
+                for (int i = 0; i < objectDocs.Count; i++)
                 {
-                    oDoc =  qResult[i];
-                    ProcessedObject po = new ProcessedObject(this, oDoc);
+                    objectDoc =  objectDocs[i];
+                    ProcessedObject po = new ProcessedObject(this, objectDoc);
                     
                     // Fetch Parameters to processed objects
                     traverse = new OTraverse().Out("HasProcessedParameter").From(po.ORID).WhereClass("ProcessedParameters").ToString();
-                    IEnumerable<ODocument> qvResult = _owner.Database.Query(traverse);
+                    IEnumerable<ODocument> parameterDocs = _owner.Database.Query(traverse);
 
-                    ODocument k;
+                    ODocument parameterDoc;
                     // Only vertices of class ProcessedParameters become parameters. Parameters are
                     // keyed by name on the object.
-                    for (int ik = 0; ik < qvResult.Count(); ik++)
+                    for (int iParameter = 0; iParameter < parameterDocs.Count(); iParameter++)
                     {
-                        k = qvResult.ElementAt(ik);
-                        if (k.OClassName == "ProcessedParameters")
+                        parameterDoc = parameterDocs.ElementAt(iParameter);
+                        if (parameterDoc.OClassName == "ProcessedParameters")
                         {
-                            ProcessedParameter pm = new ProcessedParameter(po, k);
+                            ProcessedParameter pm = new ProcessedParameter(po, parameterDoc);
                             po.AddParameter(pm, ParamDicOption.byName);
                         }
                     }
@@ -153,7 +153,7 @@ namespace BIMBook
         public static ProcessedKnot ByVersionAndBIKnot(ModelVersion version, BIKnot knot)
         {
             // The knot is created without a vertex. It is persisted only later, by Store.
-            ProcessedKnot retPK = new ProcessedKnot(version.Owner, knot);
+            ProcessedKnot processedKnot = new ProcessedKnot(version.Owner, knot);
             List<ICKnot> knotList = new List<ICKnot>();
             string traverse = new OTraverse(knot.ORID)
                 .Out("NeedsWhat","DefinedBy").WhereClass("ICKnots").ToString();
@@ -164,13 +164,13 @@ namespace BIMBook
                 // Only the first IC knot reached through NeedsWhat/DefinedBy is considered. If
                 // that one does not match the version's discipline, design phase and option, the
                 // result is null even when other IC knots exist.
-                ICKnot ickn = new ICKnot(version.Owner, qResult[0], knot.Ingredient);
+                ICKnot icKnot = new ICKnot(version.Owner, qResult[0], knot.Ingredient);
 
-                bool check = ickn.HasDiscipline(version.Discipline) && ickn.HasDesignPhase(version.DesignPhase) && ickn.HasModelOption(version.ProjectOption);
+                bool check = icKnot.HasDiscipline(version.Discipline) && icKnot.HasDesignPhase(version.DesignPhase) && icKnot.HasModelOption(version.ProjectOption);
                 if (check)
                 {
-                    retPK.SetCalculation(ickn.Calculation);
-                    return retPK;
+                    processedKnot.SetCalculation(icKnot.Calculation);
+                    return processedKnot;
                 }
             }
             return null; 
@@ -220,10 +220,10 @@ namespace BIMBook
                 }
                 else if (_knot.Ingredient.AggregateDefinition.AggregateAuto)
                 {
-                    string n = _knot.Ingredient.AggregateDefinition.Parameter.NameInDb;
+                    string parameterName = _knot.Ingredient.AggregateDefinition.Parameter.NameInDb;
                     // The group key is the object's value for that parameter, so objects without
                     // the parameter depend on what ParameterValue returns for a missing name.
-                    aggregateValue = Object.ParameterValue(n).Value;
+                    aggregateValue = Object.ParameterValue(parameterName).Value;
                 }
             }
             if (!_ObjectGroups.ContainsKey(aggregateValue))

@@ -118,23 +118,23 @@ namespace BIMBook
                                                     .ToList();
             List<ProcessedModel> models = new List<ProcessedModel>();
             Dictionary<String, ProcessedModel> dicModels = new Dictionary<string, ProcessedModel>();
-            foreach (ODocument revitCollection in vertices)
+            foreach (ODocument versionDoc in vertices)
             {
-                String query = new OTraverse(revitCollection.ORID)
+                String query = new OTraverse(versionDoc.ORID)
                         .In("Version")
                         .WhereClass("ProcessedModels")
                         .ToString();
-                List<ODocument> in_Models = Book.Database.Query(query);
+                List<ODocument> modelDocs = Book.Database.Query(query);
                 //this should be just one, but lets make sure.
-                if(in_Models.Count > 0)
+                if(modelDocs.Count > 0)
                 {
                     ProcessedModel model = null;
                     // Keyed on the FileGuid string so duplicates from several unfinished versions
                     // are dropped.
-                    if (!dicModels.ContainsKey( in_Models[0]["FileGuid"].ToString()))
+                    if (!dicModels.ContainsKey( modelDocs[0]["FileGuid"].ToString()))
                     {
-                        model = new ProcessedModel(Book, in_Models[0]);
-                        dicModels.Add(in_Models[0]["FileGuid"].ToString(), model);
+                        model = new ProcessedModel(Book, modelDocs[0]);
+                        dicModels.Add(modelDocs[0]["FileGuid"].ToString(), model);
                         models.Add(model);
                     }
                 }
@@ -165,9 +165,9 @@ namespace BIMBook
                 }
                 // Ingredients are grouped by IndexedRecipeCode so knots sharing a code add into
                 // one ingredient before its totals are computed.
-                foreach (ODocument in_Knots in knots)
+                foreach (ODocument knotDoc in knots)
                 {
-                    ProcessedKnot Knot = new ProcessedKnot(Model.Owner, in_Knots, false, true);
+                    ProcessedKnot Knot = new ProcessedKnot(Model.Owner, knotDoc, false, true);
                     if (ProIngredients.ContainsKey(Knot.ProcessedIngredient.IndexedRecipeCode))
                         ProIngredients[Knot.ProcessedIngredient.IndexedRecipeCode].AddKnot(Knot);
                     else
@@ -206,10 +206,10 @@ namespace BIMBook
 
                 // Named styles are applied below by name, so each string here must match the
                 // StyleName used on the rows.
-                var fuel = package.Workbook.Styles.CreateNamedStyle("uvxyz");
-                fuel.Style.Font.Color.SetColor(Color.White);
-                fuel.Style.Fill.PatternType = OfficeOpenXml.Style.ExcelFillStyle.Solid;
-                fuel.Style.Fill.BackgroundColor.SetColor(Color.FromArgb(68, 114, 196));
+                var uvxyz = package.Workbook.Styles.CreateNamedStyle("uvxyz");
+                uvxyz.Style.Font.Color.SetColor(Color.White);
+                uvxyz.Style.Fill.PatternType = OfficeOpenXml.Style.ExcelFillStyle.Solid;
+                uvxyz.Style.Fill.BackgroundColor.SetColor(Color.FromArgb(68, 114, 196));
 
                 var xyz = package.Workbook.Styles.CreateNamedStyle("xyz");
                 xyz.Style.Font.Color.SetColor(Color.Black);
@@ -245,9 +245,9 @@ namespace BIMBook
                       .Equals(LatestVer.ORID)
                       .OrderBy("RecipeCode")
                       .ToList();
-                    foreach (ODocument in_Ingredient in ingredients)
+                    foreach (ODocument ingredientDoc in ingredients)
                     {
-                        ProcessedIngredient ingredient = new ProcessedIngredient(Model.Owner, in_Ingredient, false, false);
+                        ProcessedIngredient ingredient = new ProcessedIngredient(Model.Owner, ingredientDoc, false, false);
                         String indexCode = ingredient.IndexedRecipeCode;
                         bool Found = false;
                         int iIndex = 0;

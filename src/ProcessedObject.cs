@@ -148,7 +148,7 @@ namespace BIMBook
         [JsonProperty("Name")]
         internal String Name;
         [JsonProperty("Description")]
-        internal String Dscription;
+        internal String Description;
     }
     internal class ParamOrigin
     {

@@ -218,15 +218,15 @@ namespace BIMBook
             if (StepThrough)
             {
 
-                List<ODocument> result2 = _owner.Database.Select("Expand(in)")
+                List<ODocument> children = _owner.Database.Select("Expand(in)")
                     .From("Child")
                     .Where("out").Equals(ORID)
                     .OrderBy("Wildcard")
                     .ToList();
 
-                if (result2.Count > 0)
+                if (children.Count > 0)
                 {
-                    foreach (var doc in result2)
+                    foreach (var doc in children)
                     {
                         // Children get the same template, and this instance as parent, so
                         // HasSiblings and NextSibling work across the loaded tree.

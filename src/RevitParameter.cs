@@ -216,17 +216,17 @@ namespace BIMBook
                     else
                     {
                         ODocument Rvt = null;
-                        var RevitParamters = Book.Database.Select()
+                        var RevitParameters = Book.Database.Select()
                             .From("RevitParameters")
                             .Where("@rid").Equals(new ORID(Definition.RORID))
                             .ToList();
-                        if (RevitParamters.Count == 0)
+                        if (RevitParameters.Count == 0)
                         {
                             Error = string.Format("Cannot find revit parameter {0} in database", Definition.RORID);
                         }
                         else
                         {
-                            Rvt = RevitParamters[0];
+                            Rvt = RevitParameters[0];
                             // The Revit vertex is written only when its Name or SharedGuid differs
                             // from the definition.
                             if (!Rvt["Name"].ToString().Equals(Definition.Name) || !Rvt["SharedGuid"].ToString().Equals(Definition.Shared_Guid))
@@ -405,16 +405,16 @@ namespace BIMBook
                     }
                     else
                     {
-                        var v = new Dictionary<string, Dictionary<string, RevitParameter>>();
+                        var byValue = new Dictionary<string, Dictionary<string, RevitParameter>>();
                         ParameterDictionary = new Dictionary<string, RevitParameter>();
-                        v.Add(Knot.MatchingValue, ParameterDictionary);
-                        returnValue.Add(MatchingParameter.NameInRevit, v);
+                        byValue.Add(Knot.MatchingValue, ParameterDictionary);
+                        returnValue.Add(MatchingParameter.NameInRevit, byValue);
                     }
                     // Several knots with the same key pair merge into one inner dictionary,
                     // keeping the first parameter found for each name. A knot without an
                     // Ingredient throws here.
-                    var p = ByIngredient(Knot.Ingredient, DesignPhase, Discipline);
-                    foreach (KeyValuePair<string, RevitParameter> kvp in p)
+                    var ingredientParameters = ByIngredient(Knot.Ingredient, DesignPhase, Discipline);
+                    foreach (KeyValuePair<string, RevitParameter> kvp in ingredientParameters)
                     {
                         if (!ParameterDictionary.ContainsKey(kvp.Key)) ParameterDictionary.Add(kvp.Key, kvp.Value);
                     }

@@ -7,7 +7,7 @@ namespace BIMBook
     /// <summary>
     /// Keyword fragments that OTraverse joins into TRAVERSE and SELECT statements.
     /// </summary>
-    internal static class T
+    internal static class Keywords
     {
         internal static string Traverse = "TRAVERSE";
         internal static string Out = "OUT";
@@ -33,51 +33,51 @@ namespace BIMBook
 
         internal OTraverse(ORID ORID)
         {
-            _compiler.Unique(T.From, ORID.ToString());
+            _compiler.Unique(Keywords.From, ORID.ToString());
         }
 
         internal string ToString()
         {
             string sqlStatement = "";
 
-            if (_compiler.HasKey(T.Select)) sqlStatement += string.Join(" ",new string[]{T.Select,T.From,"(",T.Traverse});
-            else sqlStatement += T.Traverse;
+            if (_compiler.HasKey(Keywords.Select)) sqlStatement += string.Join(" ",new string[]{Keywords.Select,Keywords.From,"(",Keywords.Traverse});
+            else sqlStatement += Keywords.Traverse;
             bool needComma = false;
-            if (_compiler.HasKey(T.Out))
+            if (_compiler.HasKey(Keywords.Out))
             {
-                sqlStatement += String.Join(" ", new string[] { "", T.Out, "(", _compiler.Value(T.Out), ")" });
+                sqlStatement += String.Join(" ", new string[] { "", Keywords.Out, "(", _compiler.Value(Keywords.Out), ")" });
                 needComma = true;
             }
-            if (_compiler.HasKey(T.In))
+            if (_compiler.HasKey(Keywords.In))
             {
-                if (needComma) sqlStatement += T.Comma;
-                sqlStatement += String.Join(" ", new string[] { "", T.In, "(", _compiler.Value(T.In), ")" });
+                if (needComma) sqlStatement += Keywords.Comma;
+                sqlStatement += String.Join(" ", new string[] { "", Keywords.In, "(", _compiler.Value(Keywords.In), ")" });
                 needComma = true;
             }
-            if (_compiler.HasKey(T.OutE))
+            if (_compiler.HasKey(Keywords.OutE))
             {
-                if (needComma) sqlStatement += T.Comma;
-                sqlStatement += String.Join(" ", new string[] { "", T.OutE, "(", _compiler.Value(T.OutE), ")" });
+                if (needComma) sqlStatement += Keywords.Comma;
+                sqlStatement += String.Join(" ", new string[] { "", Keywords.OutE, "(", _compiler.Value(Keywords.OutE), ")" });
                 needComma = true;
             }
-            if (_compiler.HasKey(T.InE))
+            if (_compiler.HasKey(Keywords.InE))
             {
-                if (needComma) sqlStatement += T.Comma;
-                sqlStatement += String.Join(" ", new string[] { "", T.InE, "(", _compiler.Value(T.InE), ")" });
+                if (needComma) sqlStatement += Keywords.Comma;
+                sqlStatement += String.Join(" ", new string[] { "", Keywords.InE, "(", _compiler.Value(Keywords.InE), ")" });
                 needComma = true;
             }            
-            if (_compiler.HasKey(T.From))
+            if (_compiler.HasKey(Keywords.From))
             {
-                sqlStatement += String.Join(" ", new string[] { "", T.From, _compiler.Value(T.From) });
+                sqlStatement += String.Join(" ", new string[] { "", Keywords.From, _compiler.Value(Keywords.From) });
             }
             // The class name is placed inside single quotes as given, with no escaping.
-            if (_compiler.HasKey(T.Select)) sqlStatement += string.Join(" ", new string[] { ")", T.Where, T.Class + T.IsEqual + "'" + _compiler.Value(T.Select) + "'" });
+            if (_compiler.HasKey(Keywords.Select)) sqlStatement += string.Join(" ", new string[] { ")", Keywords.Where, Keywords.Class + Keywords.IsEqual + "'" + _compiler.Value(Keywords.Select) + "'" });
             return sqlStatement;
         }
 
         internal OTraverse WhereClass(string Class)
         {
-            _compiler.Unique(T.Select,Class);
+            _compiler.Unique(Keywords.Select,Class);
             return this;
         }
 
@@ -86,7 +86,7 @@ namespace BIMBook
         /// </summary>
         internal OTraverse Out()
         {
-            _compiler.Unique(T.Out, "");
+            _compiler.Unique(Keywords.Out, "");
             return this;
         }
         /// <summary>
@@ -96,10 +96,10 @@ namespace BIMBook
         {
             for (int i = 0; i < edgeClasses.Length; i++)
             {
-                _compiler.Append(T.Out, "'" + edgeClasses[i]+"'");
+                _compiler.Append(Keywords.Out, "'" + edgeClasses[i]+"'");
                 if (i < (edgeClasses.Length - 1))
                 {
-                    _compiler.Append(T.Out, T.Comma, "");
+                    _compiler.Append(Keywords.Out, Keywords.Comma, "");
                 }
             }
             return this;
@@ -109,17 +109,17 @@ namespace BIMBook
         {
             for (int i = 0; i < edgeClasses.Length; i++)
             {
-                _compiler.Append(T.OutE, "'" + edgeClasses[i] + "'");
+                _compiler.Append(Keywords.OutE, "'" + edgeClasses[i] + "'");
                 if (i < (edgeClasses.Length - 1))
                 {
-                    _compiler.Append(T.OutE, T.Comma, "");
+                    _compiler.Append(Keywords.OutE, Keywords.Comma, "");
                 }
             }
             return this;
         }
         internal OTraverse In()
         {
-            _compiler.Unique(T.In, "");
+            _compiler.Unique(Keywords.In, "");
             return this;
         }
         /// <summary>
@@ -129,10 +129,10 @@ namespace BIMBook
         {
             for (int i = 0; i < edgeClasses.Length; i++)
             {
-                _compiler.Append(T.In, "\"" + edgeClasses[i] + "\"");
+                _compiler.Append(Keywords.In, "\"" + edgeClasses[i] + "\"");
                 if (i < (edgeClasses.Length - 1))
                 {
-                    _compiler.Append(T.In, T.Comma, "");
+                    _compiler.Append(Keywords.In, Keywords.Comma, "");
                 }
             }
             return this;
@@ -140,13 +140,13 @@ namespace BIMBook
 
         internal OTraverse From(ORID ORID)
         {
-            _compiler.Unique(T.From, ORID.ToString());
+            _compiler.Unique(Keywords.From, ORID.ToString());
             return this;
         }
 
         internal OTraverse From(string fromClause)
         {
-            _compiler.Unique(T.From, fromClause);
+            _compiler.Unique(Keywords.From, fromClause);
             return this;
         }
     }
