@@ -61,7 +61,7 @@ namespace BIMBook
 
 		public static Book ByName(string BookName, string Host, int Port, string User, string Passwd)
 		{
-			var db = new ODatabase(Host, Port, "BIMBook", ODatabaseType.Graph, User, Passwd);
+			var db = new ODatabase(Host, Port, DatabaseConsts.dBName, ODatabaseType.Graph, User, Passwd);
 			var book = new Book(db, BookName, Host, Port);
 			// A null vertex means the cookbook lookup failed; the connection is disposed before
 			// throwing so no socket stays open.
@@ -75,7 +75,7 @@ namespace BIMBook
 
 		public static Book BySELLEVEL()
 		{
-			return ByName("SELLEVEL Cookbook", "cookbook-server.example", 2424, "bookuser", "<password>");
+			return ByName(DatabaseConsts.SELLEVELBase, "cookbook-server.example", 2424, "bookuser", "<password>");
 		}
 
 		public static void ExportTemplateToExcel(Book Book, string ExportPath)
